@@ -71,7 +71,7 @@ internal static class InstallEntry
 
         // Only a Thai marker still in the Installing state resumes; other kinds or states fall
         // through to the adopt check.
-        if (marker != null && marker.Kind == ClientKind.Thai && marker.State == ClientMarkerState.Installing)
+        if (marker != null && marker.Kind == ClientKind.Live && marker.State == ClientMarkerState.Installing)
             return new(StartKind.InstallResume, exeDirectory, resume);
 
         // A complete client is already here: adopt it.
@@ -90,7 +90,7 @@ internal static class InstallEntry
 internal sealed class InstallServices
 {
     public required System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<InstallOffer>> Prepare { get; init; }
-    public System.Func<string, GameLanguageStore> GameLanguageFor { get; init; }
+    public System.Func<string, GameLanguageStore>? GameLanguageFor { get; init; }
     public required System.Net.Http.HttpClient Http { get; init; }
     public required string SelfPath { get; init; }
     public required System.Version SelfVersion { get; init; }

@@ -153,10 +153,10 @@ internal sealed partial class InstallWindow : Window
             // launcher exe are present. Complete clients are opened directly. A partial install
             // only fills the folder box, so Validate and the primary button decide what happens
             // next.
-            var complete = content == InstallFolderContent.ManagedClient
+            var complete = content == InstallFolderContent.ExistingClient
                 && File.Exists(Path.Combine(folder, "launcher.settings.json"))
                 && File.Exists(Path.Combine(folder, "BrarariaLauncher.exe"));
-            if (!complete && content != InstallFolderContent.PartialInstall)
+            if (!complete && content != InstallFolderContent.ResumableInstall)
                 continue;
 
             var button = Button(false);
@@ -211,10 +211,10 @@ internal sealed partial class InstallWindow : Window
             return;
         switch (_check.Content)
         {
-            case InstallFolderContent.ManagedClient:
+            case InstallFolderContent.ExistingClient:
                 await RunGuardedAsync(() => AdoptOrRepairAsync(false));
                 break;
-            case InstallFolderContent.DamagedClient:
+            case InstallFolderContent.BrokenClient:
                 await RunGuardedAsync(() => AdoptOrRepairAsync(true));
                 break;
             default:
@@ -237,7 +237,7 @@ internal sealed partial class InstallWindow : Window
         // The folder is classified again here because it may have changed since Validate last
         // looked at it. Only an empty folder or a partial install may receive a fresh client.
         var content = InstallFolderRules.Classify(folder);
-        if (content is not (InstallFolderContent.Empty or InstallFolderContent.PartialInstall))
+        if (content is not (InstallFolderContent.Empty or InstallFolderContent.ResumableInstall))
             throw new ClientInstallException("INSTALL-FOLDER", "The folder changed.", null);
         using var operation = NewOperation();
 
@@ -251,8 +251,8 @@ internal sealed partial class InstallWindow : Window
             // An installation marker left in the Updating state is reused so that its earlier
             // fields survive and only the terms, acceptance time and shortcut choice are
             // refreshed. Any other marker, or none, is replaced by a fresh live-install marker.
-            var marker = existing is null || existing.Kind != ClientKind.Installation
-                || existing.State != ClientMarkerState.Updating
+            var marker = existing is null || existing.Kind != ClientKind.Live
+                || existing.State != ClientMarkerState.Installing
                 ? ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256,
                     DateTimeOffset.UtcNow, desktopShortcut: _desktop.IsChecked == true)
                 : existing with
@@ -262,7 +262,7 @@ internal sealed partial class InstallWindow : Window
                     DesktopShortcut = _desktop.IsChecked == true,
                 };
             ClientMarker.WriteUnsealed(folder, marker);
-            _services.Store.RecordInstall(folder, ClientMarkerState.Updating);
+            _services.Store.RecordInstall(folder, ClientMarkerState.Installing);
             SaveLanguage(folder, newInstall: true);
 
             ShowBusy("Install.placing");
@@ -320,7 +320,7 @@ internal sealed partial class InstallWindow : Window
         var plan = ClientInstaller.BuildFreshPlan(offer, marker);
         await ClientInstaller.MaterializeAsync(root, plan, new RemoteContentSource(_services.Http, offer.List.FilesBase, _services.Limiter),
             _services.Http, _services.Limiter, new Progress<PatchProgress>(ShowProgress), operation.Token);
-        _services.Store.RecordInstall(root, ClientMarkerState.Live);
+        _services.Store.RecordInstall(root, ClientMarkerState.Installed);
         _services.Log("INSTALLED");
         await RestartAsync(root);
     }
@@ -333,11 +333,11 @@ internal sealed partial class InstallWindow : Window
         using var operation = NewOperation();
 
         var existing = ClientMarker.TryRead(folder);
-        // A folder whose marker is of the Live kind is refused for adoption and repair.
-        if (existing is not null && existing.Kind == ClientKind.Live)
+        // A folder whose marker is of the Test kind is refused for adoption and repair.
+        if (existing is not null && existing.Kind == ClientKind.Test)
             throw new ClientInstallException("INSTALL-FOLDER", "This folder is a BrarariaTest client.", null);
 
-        var marker = existing is not null && existing.Kind == ClientKind.Installation
+        var marker = existing is not null && existing.Kind == ClientKind.Live
             ? existing with
             {
                 TosSha256 = offer.TermsSha256,
@@ -374,7 +374,7 @@ internal sealed partial class InstallWindow : Window
                           : ClientInstaller.BuildAdoptPlan(offer, folder, marker);
         await ClientInstaller.MaterializeAsync(folder, plan, new RemoteContentSource(_services.Http, offer.List.FilesBase, _services.Limiter),
             _services.Http, _services.Limiter, new Progress<PatchProgress>(ShowProgress), operation.Token);
-        _services.Store.RecordInstall(folder, ClientMarkerState.Live);
+        _services.Store.RecordInstall(folder, ClientMarkerState.Installed);
         _services.Log(repair ? "REPAIRED" : "ADOPTED");
         await RestartAsync(folder);
     }

@@ -256,58 +256,58 @@ internal static class SupportDiagnostics
         GameRelayLaunchFailure.Busy => new LauncherFailure(
             "GAME-BUSY", "Game launch is already in progress",
             "Wait for the current game launch to finish. If needed, close the running game and retry."),
-        GameRelayLaunchFailure.TooManyClients => new LauncherFailure(
+        GameRelayLaunchFailure.Limit => new LauncherFailure(
             "GAME-LIMIT", "Two game clients are already running", "Close one game client before starting another."),
-        GameRelayLaunchFailure.GameFilesBusy => new LauncherFailure(
+        GameRelayLaunchFailure.FilesBusy => new LauncherFailure(
             "GAME-FILES-BUSY", "Game files are in use", "Wait for the other launcher to finish its update, then retry."),
-        GameRelayLaunchFailure.RepairRequired => new LauncherFailure(
+        GameRelayLaunchFailure.Repair => new LauncherFailure(
             "GAME-REPAIR", "Game installation needs repair",
             "Run CHECK UPDATES. If this persists, restore the approved client files and export diagnostics."),
-        GameRelayLaunchFailure.SessionRejected => new LauncherFailure(
+        GameRelayLaunchFailure.Session => new LauncherFailure(
             "GAME-SESSION", "Game session expired", "Sign in again and keep this launcher open while starting the game."),
-        GameRelayLaunchFailure.ProcessQueryFailed => new LauncherFailure(
+        GameRelayLaunchFailure.ProcessCheck => new LauncherFailure(
             "GAME-PROCESS-CHECK", "Running games could not be checked",
             "Close other game clients and retry. If this persists, export diagnostics."),
-        GameRelayLaunchFailure.IntegrityMismatch => new LauncherFailure(
+        GameRelayLaunchFailure.Verify => new LauncherFailure(
             "GAME-VERIFY", "Game verification failed", "Close both games and use REPAIR GE.EXE, then run CHECK UPDATES."),
         GameRelayLaunchFailure.FileLocked => new LauncherFailure(
             "FILE-LOCKED", "A game file is in use", "Close both games and launchers, then retry. If it persists, restart Windows."),
         GameRelayLaunchFailure.DiskFull => new LauncherFailure(
             "DISK-FULL", "Not enough disk space", "Free space on the game drive, then retry."),
-        GameRelayLaunchFailure.AccessDenied => new LauncherFailure(
+        GameRelayLaunchFailure.FileAccess => new LauncherFailure(
             "FILE-ACCESS", "Game files cannot be accessed",
             "Check that your account can read and write the game folder, then retry."),
         GameRelayLaunchFailure.FileMissing => new LauncherFailure(
             "GAME-MISSING", "Game files are missing", "Restore the approved client files, then run CHECK UPDATES."),
-        GameRelayLaunchFailure.DependencyMissing => new LauncherFailure(
+        GameRelayLaunchFailure.MissingDependency => new LauncherFailure(
             "GAME-DEPENDENCY", "A game library is missing", "Restore the approved client files and required game libraries, then retry."),
-        GameRelayLaunchFailure.ExecutableInvalid => new LauncherFailure(
+        GameRelayLaunchFailure.InvalidExecutable => new LauncherFailure(
             "GAME-EXECUTABLE", "Windows cannot run the game executable",
             "Restore the approved release/ge.exe and run CHECK UPDATES. If this persists, export diagnostics."),
         GameRelayLaunchFailure.ElevationRequired => new LauncherFailure(
             "GAME-ELEVATION", "Windows requires game elevation",
             "The game executable requests administrator access. Export diagnostics and contact support before changing permissions."),
-        GameRelayLaunchFailure.StartFailed => new LauncherFailure(
+        GameRelayLaunchFailure.WindowsStart => new LauncherFailure(
             "GAME-WINDOWS-START", "Windows could not start the game",
             "Run CHECK UPDATES and retry. If this persists, export diagnostics."),
-        GameRelayLaunchFailure.GameFilesIo => new LauncherFailure(
+        GameRelayLaunchFailure.FileIo => new LauncherFailure(
             "GAME-IO", "Game files could not be read", "Close other game processes and retry. If this persists, export diagnostics."),
-        GameRelayLaunchFailure.InstallIo => new LauncherFailure(
+        GameRelayLaunchFailure.InstallationIo => new LauncherFailure(
             "GAME-INSTALL-IO", "Game folder could not be prepared",
             "Check that the game folder is writable, then reopen the launcher and retry. Export diagnostics if this persists."),
-        GameRelayLaunchFailure.VerifyIo => new LauncherFailure(
+        GameRelayLaunchFailure.VerificationIo => new LauncherFailure(
             "GAME-VERIFY-IO", "Game executable could not be read",
             "Run CHECK UPDATES, then retry. If this persists, check that the game file is available locally and export diagnostics."),
         GameRelayLaunchFailure.PrestartIo => new LauncherFailure(
             "GAME-PRESTART-IO", "Game files could not be prepared",
             "Run CHECK UPDATES and retry. If this persists, export diagnostics."),
-        GameRelayLaunchFailure.ExitedBeforeActive => new LauncherFailure(
+        GameRelayLaunchFailure.EarlyExit => new LauncherFailure(
             "GAME-EARLY-EXIT", "Game closed immediately after starting",
             "Check the game's local files and libraries, then run CHECK UPDATES. Export diagnostics if this persists."),
-        GameRelayLaunchFailure.IdentityQueryFailed => new LauncherFailure(
+        GameRelayLaunchFailure.GameIdentityUnavailable => new LauncherFailure(
             "GAME-IDENTITY", "Started game could not be verified",
             "Close the launcher and game, then retry. If this persists, export diagnostics."),
-        GameRelayLaunchFailure.IdentityMismatch => new LauncherFailure(
+        GameRelayLaunchFailure.GameIdentityMismatch => new LauncherFailure(
             "GAME-IDENTITY-MISMATCH", "Started game did not match the approved client",
             "Restore the approved client, run CHECK UPDATES, and export diagnostics if this persists."),
         _ => new LauncherFailure(

@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace Brararia.Launcher.Core;
 
 /// <summary>How the installer talks to the world.</summary>
-public static class ClientInstaller
+public static partial class ClientInstaller
 {
     public const string LiveRootManifestUrl = "https://game-portal.example/updates/thai/manifest.json";
     public const string DownloadPage = "https://game-portal.example/download.php";
@@ -209,8 +209,8 @@ public static class ClientInstaller
         SignedChannel.RequireHttps(signed!.Url, "Launcher URL");
         await VerifiedDownload.GetAsync(
             http, signed.Url, target, target + ".partial", MaximumLauncherBytes,
-            resume: true, useFastDownload: true,
-            verify: async (path, cancellation) =>
+            requireHttps: true, retainPartial: true,
+            verifier: async (path, cancellation) =>
             {
                 if (!(await HashAsync(path, cancellation)).Equals(expected, StringComparison.OrdinalIgnoreCase))
                     return false;
@@ -293,7 +293,7 @@ public static class ClientInstaller
         return (marker with { Shortcuts = shortcuts, AppsEntry = entry }, failures);
     }
 
-    public static async Task<string> HashAsync(string path, CancellationToken token)
+    public static async Task<string> HashAsync(string path, CancellationToken token = default)
     {
         await using var stream = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024,

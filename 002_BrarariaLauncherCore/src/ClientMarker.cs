@@ -388,11 +388,11 @@ public sealed record ClientMarker
     /// <summary>Rejects impossible relationships between fields.</summary>
     private static void Validate(ClientMarker marker)
     {
-        // A live client may only be Installing or Sealed, and a test client only Seeding or
-        // Seeded. Both Serialize and Parse enforce this pairing.
+        // A live client may only be Installing or Installed, and a test client only Seeding or
+        // Sealed. Both Serialize and Parse enforce this pairing.
         var valid = marker.Kind is ClientKind.Live
-            ? marker.State is ClientMarkerState.Sealed or ClientMarkerState.Installing
-            : marker.State is ClientMarkerState.Seeded or ClientMarkerState.Seeding;
+            ? marker.State is ClientMarkerState.Installed or ClientMarkerState.Installing
+            : marker.State is ClientMarkerState.Sealed or ClientMarkerState.Seeding;
         if (!valid)
         {
             throw new InvalidDataException("The client marker state does not belong to its kind.");
@@ -489,4 +489,4 @@ public sealed record ClientMarker
 public sealed record RegisteredInstall(string Root, string State);
 
 /// <summary>A registered test client, with the live client it belongs to and its last realm.</summary>
-public sealed record RegisteredTestClient(string LiveRoot, string TestRoot, string LastRealm, bool Kr64Client = false);
+public sealed record RegisteredTestClient(string LiveRoot, string TestRoot, string? LastRealm, bool Kr64Client = false);

@@ -28,7 +28,7 @@ public interface IGameConnectionTransport
 /// <summary>Finds an original local copy of a client file.</summary>
 public interface ILocalOriginSource
 {
-    string LocateOriginal(string relativePath);
+    string? LocateOriginal(string relativePath);
 }
 
 /// <summary>Acquires a client file into the cache.</summary>

@@ -57,6 +57,7 @@ public enum GameRelayLaunchFailure
     EarlyExit = 21,
     GameIdentityUnavailable = 22,
     GameIdentityMismatch = 23,
+    HostUnavailable = 24,
 }
 
 public enum InstallFolderContent

@@ -164,7 +164,7 @@ public sealed class GameConnectionChecker
 		} catch (Exception error) when (IsNetworkFailure(error)) {
 			var timedOut = error is TimeoutException or OperationCanceledException;
 			tcp = new TcpConnectionResult(
-				timedOut ? ConnectionProbeOutcome.Timeout : ConnectionProbeOutcome.Failed,
+				timedOut ? ConnectionProbeOutcome.TimedOut : ConnectionProbeOutcome.Failed,
 				null, null,
 				timedOut ? "Game port connection timed out." : "Game port was not reachable during this check.");
 		}

@@ -15,7 +15,8 @@ public sealed class GameInstallationLease : IDisposable
 			return new(new FileStream(path, FileMode.OpenOrCreate,
 				FileAccess.ReadWrite, FileShare.None));
 		} catch (IOException error) when (
-			(error.HResult & 0xffff) is 32 or 33) {
+			(error.HResult & 0xffff) is 32 or 33
+			|| (!OperatingSystem.IsWindows() && (error.HResult & 0xffff) is 11)) {
 			return null; // Lock file is held elsewhere.
 		}
 	}

@@ -68,7 +68,7 @@ public static class InstallFolderRules
             return Refused(full, RefuseRoot); // refused, not "safe": a client in the root of any drive is unsupported
         // no segment may be reserved by Windows however this was reached: ":stream" would be the {app} folder's
         // alternate data stream (keys, ticket, markers); "NUL" or "COM1" can never be created or deleted
-        if (full[root.Length..].Split('\\').Any(segment => !IsSafeSegment(segment))) return Refused(full, RefuseCharacters);
+        if (full[root.Length..].Split(Path.DirectorySeparatorChar).Any(segment => !IsSafeSegment(segment))) return Refused(full, RefuseCharacters);
         // a junction or symlink anywhere on the way is what the installation would write through, so it is refused
         try { SafePaths.EnsureSafeFileSystemPath(full); }
         catch (InvalidDataException) { return Refused(full, RefuseLink); }
@@ -121,7 +121,7 @@ public static class InstallFolderRules
         {
             // Only an interrupted install still expanding is resumable; any other marker falls
             // through to the client tests below.
-            if (ClientMarker.TryRead(folder) is { Kind: ClientMarkerKind.InstallInProgress, State: ClientMarkerState.Expanding })
+            if (ClientMarker.TryRead(folder) is { Kind: ClientKind.Live, State: ClientMarkerState.Installing })
                 return InstallFolderContent.ResumableInstall;
         }
         catch (InvalidDataException) { return InstallFolderContent.Foreign; } // our-named but untrustworthy: the naming chooser says so
@@ -201,3 +201,14 @@ public static class InstallFolderRules
         return false;
     }
 }
+
+/// <summary>
+/// The verdict on a chosen install folder: its full path, what it holds, the refusal code (null
+/// when usable), warnings, and a sub-folder worth suggesting instead.
+/// </summary>
+public sealed record InstallFolderCheck(
+    string Path,
+    InstallFolderContent Content,
+    string? Refusal,
+    IReadOnlyList<string> Warnings,
+    string? SuggestedFolder);

@@ -36,3 +36,6 @@ public sealed record Kr64Prepared(
     Kr64Descriptor Descriptor,
     string ExecutableSha256,
     Kr64SyncResult Sync);
+
+/// <summary>The BrarariaTest root and the KR64 folder prepared beside it.</summary>
+public sealed record Kr64Root(string TestRoot, string Root);

@@ -90,7 +90,7 @@ public sealed partial class LanguagePackService
         if (pack is null)
         {
             await RestoreOrFetchEnglishAsync(catalog, manifest, token).ConfigureAwait(false);
-            return language == "en" ? LanguageOutcome.AlreadyApplied : LanguageOutcome.EnglishAfterFallback;
+            return language == "en" ? LanguageOutcome.AlreadyApplied : LanguageOutcome.PackUnavailable;
         }
 
         // The archive may already hold this pack, for example after a state-file loss. The state
@@ -174,8 +174,8 @@ public sealed partial class LanguagePackService
         // finished download is accepted only if its length and digest match.
         await VerifiedDownload.GetAsync(_http, new Uri(filesBase, archive.Sha256), finalPath,
             finalPath + ".partial", archive.Length,
-            partialTrusted: true, replaceUntrusted: true,
-            accept: (path, cancellation) => PatchService.FileMatchesAsync(
+            requireHttps: true, retainPartial: true,
+            verifier: (path, cancellation) => PatchService.FileMatchesAsync(
                 path, archive.Length, archive.Sha256, cancellation),
             label, (received, total) => progress?.Report(new PatchProgress(label,
                 total is > 0 ? received * 100.0 / total.Value : 0, received,

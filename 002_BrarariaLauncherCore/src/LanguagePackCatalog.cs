@@ -67,7 +67,7 @@ public sealed class LanguagePackCatalog
         CancellationToken token = default)
     {
         var payload = await channel
-            .FetchAsync(LocationFor(manifest), publicKeyPem, token)
+            .FetchSignedPayloadAsync(LocationFor(manifest), publicKeyPem, token)
             .ConfigureAwait(false);
         return Parse(payload);
     }

@@ -30,3 +30,9 @@ public sealed record PatchDownloadEstimate(int PendingPatches, long? AdvertisedD
 }
 
 public sealed record PatchCheck(LegacyManifest Manifest, uint InstalledVersion, IReadOnlyList<PatchDescriptor> Pending);
+
+/// <summary>The signed launcher image a manifest's [SelfUpdate] section offers.</summary>
+public sealed record SelfUpdateDescriptor(Version Version, Uri Url, string Sha256);
+
+/// <summary>One patch of the chain: its version, MD5, download URL, file name and optional SHA-256.</summary>
+public sealed record PatchDescriptor(uint Version, string Md5, Uri Url, string FileName, string? Sha256);

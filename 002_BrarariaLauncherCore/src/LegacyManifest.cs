@@ -15,8 +15,8 @@ public sealed class LegacyManifest
     public uint MinimumVersion { get; }
     public Uri PatchBaseUri { get; }
     public Dictionary<string, string> Links { get; }
-    public SelfUpdateDescriptor SelfUpdate { get; }
-    public Uri AdmissionBaseUri { get; }
+    public SelfUpdateDescriptor? SelfUpdate { get; }
+    public Uri? AdmissionBaseUri { get; }
     public bool AdmissionEnabled { get; }
     public IReadOnlyDictionary<string, string> Integrity { get; }
     public IReadOnlyDictionary<string, string> IntegrityMd5 { get; }
@@ -31,7 +31,7 @@ public sealed class LegacyManifest
         SelfUpdateDescriptor? selfUpdate,
         Dictionary<string, string> integrity,
         Dictionary<string, string> integrityMd5,
-        Uri admissionBaseUri,
+        Uri? admissionBaseUri,
         bool admissionEnabled,
         string? relocationClientXmlSha256,
         Uri? ipfDeltaManifestUri,
@@ -74,7 +74,8 @@ public sealed class LegacyManifest
                 // The length is 64 hex digits for SHA-256 and 32 for MD5.
                 if (pair.Value.Length != length || !pair.Value.All(Uri.IsHexDigit))
                     throw new InvalidDataException($"Invalid [{section}] digest for {rel}.");
-                result.Add(rel, pair.Value.ToLowerInvariant());
+                if (!result.TryAdd(rel, pair.Value.ToLowerInvariant()))
+                    throw new InvalidDataException($"Duplicate [{section}] entry for {rel}.");
             }
             return result;
         }

@@ -3,10 +3,11 @@ using System.Security.Cryptography;
 
 namespace Brararia.Launcher.Core;
 
-public sealed class LocalSourceDirtyException : Exception
+public sealed class LocalSourceDirtyException(string relativePath, bool missing)
+    : Exception((missing ? "The local client file is missing: " : "The local client file changed: ") + relativePath)
 {
-    public string RelativePath { get; }
-    public bool Missing { get; }
+    public string RelativePath { get; } = relativePath;
+    public bool Missing { get; } = missing;
 }
 
 /// <summary>

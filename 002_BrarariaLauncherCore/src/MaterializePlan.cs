@@ -59,3 +59,12 @@ public sealed record VersionAction(VersionActionKind Kind, uint Value = 0)
 /// <param name="Path">Client-root relative target; the launcher confines it under the client root.</param>
 /// <param name="Content">The exact bytes (UTF-8, written atomically).</param>
 public sealed record SealFile(string Path, byte[] Content);
+
+/// <summary>What a materialize run did: files placed, files already in place, and the marker it wrote.</summary>
+public sealed record MaterializeResult(int Placed, int Unchanged, ClientMarker Marker);
+
+/// <summary>The client root or a target path in it cannot be used or written.</summary>
+public sealed class MaterializeFolderException(string message, Exception? inner = null) : Exception(message, inner);
+
+/// <summary>A placed file failed its length or SHA-256 check.</summary>
+public sealed class MaterializeVerifyException(string message, Exception? inner = null) : Exception(message, inner);

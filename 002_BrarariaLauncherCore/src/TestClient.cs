@@ -64,6 +64,10 @@ public sealed class TestClientException(string code, string message, Exception? 
     public string Code { get; } = code;
 }
 
+/// <summary>The BrarariaTest client cannot be prepared from the live client as it stands.</summary>
+public sealed class TestClientIncompatibleException(string message, Exception? inner = null)
+    : Exception(message, inner);
+
 /// <summary>
 /// The BrarariaTest channel's pinned constants and the check that a URL names one of the gated origin's objects.
 /// </summary>
@@ -205,7 +209,7 @@ public static class TestClientFlow
         // leaves an empty folder with no marker.
         TestLiveList live = await FetchLiveAsync(context, liveManifest, liveInstalled, token);
         ClientDefaults defaults = await FetchDefaultsAsync(context, liveManifest, live, token);
-        var space = TestClientService.Space(root, live, defaults);
+        var space = TestClientService.Space(root, live, defaults, TestClientService.DefaultPeakStagingBytes);
         if (marker is null)
         {
             // The folder's own first committed object is the unsealed marker.
@@ -346,7 +350,7 @@ public static class TestClientFlow
         await TestClientService.RunAsync(root, TestClientService.BuildSealPlan(root, marker, snapshot),
             TestClientService.Source(root, context.PublicHttp, null, context.Limiter),
             context.PublicHttp, context.Limiter, context.Progress, token);
-        return rebuilt ? TestPreparation.Rebuilt : TestPreparation.Prepared;
+        return rebuilt ? TestPreparation.RebuiltAndSealed : TestPreparation.Sealed;
     }
 
     public static Task<string> ExecutableHashAsync(TestClientRoot root, CancellationToken token)

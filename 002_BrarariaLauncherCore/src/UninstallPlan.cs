@@ -59,7 +59,7 @@ public sealed record UninstallPlan(
         // Normalising first means every later relative path and prefix comparison works against
         // the same absolute root without a trailing separator.
         root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
-        SafePaths.EnsureNoReparsePoints(root);
+        SafePaths.EnsureSafeFileSystemPath(root);
         // A missing marker, an unreadable marker and a non-client marker all refuse with the same
         // reason, so a folder without a valid client marker is never planned for deletion.
         ClientMarker marker;
@@ -73,7 +73,7 @@ public sealed record UninstallPlan(
         {
             throw new UninstallRefusedException("not-ours");
         }
-        if (marker.Kind != ClientKind.Client)
+        if (marker.Kind != ClientKind.Live)
             throw new UninstallRefusedException("not-ours");
         // An incomplete directory-swap repair needs the launcher to recover
         // the real client; removing it first would strand the backup. A
@@ -95,7 +95,7 @@ public sealed record UninstallPlan(
             // would operate on the link path and may remove only the link.
             // A parent junction must be caught too: the link itself can be a
             // regular file while its children live outside the installation.
-            SafePaths.EnsureNoReparsePoints(file);
+            SafePaths.EnsureSafeFileSystemPath(file);
             (IsRemovable(relative) ? delete : keep).Add(relative);
         }
         // Sorting makes the plan deterministic for display and comparison, independent of file
@@ -215,7 +215,7 @@ public sealed record UninstallPlan(
             {
                 // A folder that became a junction after planning is left alone rather than deleted
                 // through.
-                SafePaths.EnsureNoReparsePoints(dir);
+                SafePaths.EnsureSafeFileSystemPath(dir);
                 // Only empty folders are deleted, so files that were kept also keep their parent
                 // folders.
                 if (!Directory.EnumerateFileSystemEntries(dir).Any())

@@ -209,6 +209,8 @@ internal static partial class VerifiedDownload
                     (error.HResult & 0xFFFF)
                         is 32
                             or 33
+                    // Off Windows a held lock reports EWOULDBLOCK (11) instead.
+                    || (!OperatingSystem.IsWindows() && (error.HResult & 0xFFFF) is 11)
                 )
             {
                 // The low 16 bits 32 and 33 are the Windows sharing and lock violation codes;
