@@ -268,6 +268,33 @@ public sealed partial class LanguagePackService
     }
 
     private sealed record State(uint Version, string Language, LanguageArchive Pack, LanguageArchive English);
+
+    /// Reads back what WriteState wrote; null when the file is missing, damaged or names a digest
+    /// that cannot build a cache path.
+    State? ReadState()
+    {
+        try
+        {
+            if (!File.Exists(StatePath) || new FileInfo(StatePath).Length > 64 * 1024) return null;
+            using var document = JsonDocument.Parse(File.ReadAllBytes(StatePath));
+            var root = document.RootElement;
+            var pack = new LanguageArchive(root.GetProperty("Sha256").GetString()!, root.GetProperty("Length").GetInt64());
+            var english = new LanguageArchive(root.GetProperty("EnglishSha256").GetString()!, root.GetProperty("EnglishLength").GetInt64());
+            var language = root.GetProperty("Language").GetString();
+            if (language is null || !ValidArchive(pack) || !ValidArchive(english)) return null;
+            return new State(root.GetProperty("Version").GetUInt32(), language, pack, english);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException
+                                      or InvalidOperationException or KeyNotFoundException or FormatException
+                                      or NullReferenceException)
+        {
+            return null;
+        }
+    }
+
+    static bool ValidArchive(LanguageArchive archive) =>
+        archive.Sha256 is { Length: 64 } sha && sha.All(c => char.IsAsciiDigit(c) || char.IsAsciiHexDigitLower(c))
+        && archive.Length is > 0 and <= LanguagePackCatalog.MaximumArchiveBytes;
 }
 
 /// Starts the official ge.exe after the user accepts the patch.
@@ -423,4 +450,18 @@ public sealed partial class GameLaunchService
         return false;
     }
     string ResolveExecutable(string relative) => SafePaths.Resolve(_stable.GameDirectory, relative);
+
+    /// One line per file the game needs that is missing: the executable and the native
+    /// libraries beside it (the 64-bit set for ge64).
+    public IReadOnlyList<string> Validate()
+    {
+        var executable = ResolveExecutable(_stable.Executable);
+        if (!File.Exists(executable))
+            return [$"The game executable is missing: {_stable.Executable}"];
+        var folder = Path.GetDirectoryName(executable)!;
+        var dependencies = Path.GetFileNameWithoutExtension(executable)
+            .Equals("ge64", StringComparison.OrdinalIgnoreCase) ? NativeDependencies64 : NativeDependencies;
+        return dependencies.Where(name => !File.Exists(Path.Combine(folder, name)))
+            .Select(name => $"A game library is missing: {name}").ToList();
+    }
 }

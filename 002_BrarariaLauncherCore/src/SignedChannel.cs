@@ -4,6 +4,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
 
 namespace Brararia.Launcher.Core;
 
@@ -347,6 +350,46 @@ public sealed partial class SignedChannel
         string payload = VerifySignedPayload(envelope, publicKeyPem);
         ValidatePayload(payload, clientId);
         return payload;
+    }
+
+    /// <summary>
+    /// Every signed file is this UTF-8 JSON envelope: the exact payload text, and the base64
+    /// Ed25519 signature over the payload's UTF-8 bytes.
+    /// <code>{"payload":"[Channel]\nClientId=...","signature":"base64..."}</code>
+    /// </summary>
+    private sealed record Envelope(
+        [property: JsonPropertyName("payload")] string? Payload,
+        [property: JsonPropertyName("signature")] string? Signature);
+
+    /// <summary>
+    /// Checks the envelope's signature with the SPKI PEM public key and returns the payload text.
+    /// Any failure is an InvalidDataException.
+    /// </summary>
+    internal static string VerifySignedPayload(ReadOnlySpan<byte> envelope, string publicKeyPem)
+    {
+        try
+        {
+            Envelope parsed = JsonSerializer.Deserialize<Envelope>(envelope)
+                ?? throw new InvalidDataException("Signed file is empty.");
+            if (parsed.Payload is null || parsed.Signature is null)
+                throw new InvalidDataException("Signed file lacks its payload or signature.");
+            PemFields pem = PemEncoding.Find(publicKeyPem);
+            if (publicKeyPem[pem.Label] is not "PUBLIC KEY" ||
+                PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyPem[pem.Base64Data]))
+                    is not Ed25519PublicKeyParameters key)
+                throw new InvalidDataException("The signing key is not an Ed25519 public key.");
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(parsed.Payload);
+            var verifier = new Ed25519Signer();
+            verifier.Init(false, key);
+            verifier.BlockUpdate(data, 0, data.Length);
+            if (!verifier.VerifySignature(Convert.FromBase64String(parsed.Signature)))
+                throw new InvalidDataException("Signature verification failed.");
+            return parsed.Payload;
+        }
+        catch (Exception ex) when (ex is not InvalidDataException)
+        {
+            throw new InvalidDataException("Signed file is malformed or its signature is invalid.", ex);
+        }
     }
 
     /// <summary>

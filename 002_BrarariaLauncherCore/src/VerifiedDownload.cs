@@ -1,4 +1,6 @@
 using System.IO;
+using System.Net;
+using System.Net.Http.Headers;
 using System.Threading;
 
 namespace Brararia.Launcher.Core;
@@ -218,5 +220,133 @@ internal static partial class VerifiedDownload
                 await Task.Delay(250, token);
             }
         }
+    }
+
+    /// <summary>
+    /// Streams <paramref name="url" /> into the partial file, resuming from its length with a
+    /// Range request and starting over when the server answers the whole file. Transient
+    /// failures are retried: at most <see cref="RetriesWithoutProgress" /> in a row, a budget
+    /// restored after every <see cref="ProgressResetBytes" /> received, and at most
+    /// <see cref="MaximumRequests" /> requests in all.
+    /// </summary>
+    private static async Task DownloadAsync(
+        HttpClient http,
+        Uri url,
+        string partialPath,
+        long maximumBytes,
+        bool requireHttps,
+        bool retainPartial,
+        string label,
+        Action<long, long?>? progress,
+        CancellationToken token,
+        DownloadBandwidthLimiter? downloadLimiter
+    )
+    {
+        await using var file = new FileStream(
+            partialPath,
+            retainPartial ? FileMode.OpenOrCreate : FileMode.Create,
+            FileAccess.ReadWrite,
+            FileShare.Read
+        );
+        var buffer = new byte[BufferSize];
+        var checkpoint = file.Length;
+        var retries = 0;
+        for (var request = 1; ; request++)
+        {
+            try
+            {
+                await RequestAsync(http, url, file, buffer, maximumBytes, requireHttps, label, progress, token, downloadLimiter);
+                file.Flush(true);
+                return;
+            }
+            catch (Exception error)
+                when (TransientHttp.IsRetryable(error, token) && request < MaximumRequests)
+            {
+                if (file.Length - checkpoint >= ProgressResetBytes)
+                {
+                    retries = 0;
+                    checkpoint = file.Length;
+                }
+                if (retries >= RetriesWithoutProgress)
+                    TransientHttp.RethrowOriginal(error);
+                await RetryDelay(retries++, token);
+            }
+        }
+    }
+
+    private static async Task RequestAsync(
+        HttpClient http,
+        Uri url,
+        FileStream file,
+        byte[] buffer,
+        long maximumBytes,
+        bool requireHttps,
+        string label,
+        Action<long, long?>? progress,
+        CancellationToken token,
+        DownloadBandwidthLimiter? downloadLimiter
+    )
+    {
+        var offset = file.Length;
+        using var message = new HttpRequestMessage(HttpMethod.Get, url);
+        if (offset > 0)
+            message.Headers.Range = new RangeHeaderValue(offset, null);
+        using var response = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
+        if (requireHttps && (response.RequestMessage?.RequestUri ?? url).Scheme != Uri.UriSchemeHttps)
+            throw new InvalidDataException($"{label} was redirected away from HTTPS.");
+        var range = response.Content.Headers.ContentRange;
+        // The whole file is already here: the server refuses a range that starts at its end.
+        if (offset > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && range?.Length == offset)
+        {
+            progress?.Invoke(offset, offset);
+            return;
+        }
+        response.EnsureSuccessStatusCode();
+        long? total;
+        if (response.StatusCode == HttpStatusCode.PartialContent)
+        {
+            if (range?.From != offset)
+            {
+                file.SetLength(0);
+                throw new NetworkReadException(new IOException($"{label} resumed at the wrong offset."));
+            }
+            total = range.Length;
+        }
+        else
+        {
+            // Any other success is the whole file, so the partial starts over.
+            file.SetLength(0);
+            offset = 0;
+            total = response.Content.Headers.ContentLength;
+        }
+        if (total > maximumBytes || offset + response.Content.Headers.ContentLength > maximumBytes)
+            throw new InvalidDataException($"{label} is larger than its {maximumBytes}-byte limit.");
+        file.Position = offset;
+        await using var body = await response.Content.ReadAsStreamAsync(token);
+        while (true)
+        {
+            // A read that delivers nothing for StallTimeout ends this request as a transient fault.
+            using var stall = CancellationTokenSource.CreateLinkedTokenSource(token);
+            stall.CancelAfter(StallTimeout);
+            int read;
+            try
+            {
+                read = downloadLimiter is null
+                    ? await body.ReadAsync(buffer, stall.Token)
+                    : await downloadLimiter.ReadAsync(body, buffer, stall.Token);
+            }
+            catch (IOException error)
+            {
+                throw new NetworkReadException(error);
+            }
+            if (read == 0)
+                break;
+            if (file.Position + read > maximumBytes)
+                throw new InvalidDataException($"{label} is larger than its {maximumBytes}-byte limit.");
+            await file.WriteAsync(buffer.AsMemory(0, read), token);
+            progress?.Invoke(file.Position, total);
+        }
+        if (total is { } expected && file.Position != expected)
+            throw new NetworkReadException(new IOException($"{label} ended before its full length."));
     }
 }
