@@ -8,10 +8,10 @@ using Microsoft.AspNetCore.Routing;
 
 namespace Brararia.Stubs;
 
-internal static class Portal
+public static class Portal
 {
-    internal const string Base = "https://game-portal.example/updates/thai/";
-    internal const string Content = Base + "content/";
+    public const string Base = "https://game-portal.example/updates/thai/";
+    public const string Content = Base + "content/";
 
     public static void Map(WebApplication app, DataFolder data)
     {
