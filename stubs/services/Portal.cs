@@ -17,8 +17,10 @@ public static class Portal
     {
         var portal = app.MapGroup("/updates/thai").RequireHost("game-portal.example");
         portal.MapGet("/manifest.json", () => Signed(data, Manifest(data)));
+        // A data folder without client files publishes no list.
         portal.MapGet("/files/client-files-0x{version}.json", (string version) =>
-            version == $"{data.Version:x8}" ? Signed(data, FileList(data)) : Results.NotFound());
+            version == $"{data.Version:x8}" && data.Files("client").Count > 0
+                ? Signed(data, FileList(data)) : Results.NotFound());
         portal.MapGet("/files/client-defaults.json", () => Signed(data, Defaults(data)));
         portal.MapGet("/content/{sha256}", (string sha256) =>
             data.FindContent(sha256) is { } path
@@ -32,14 +34,14 @@ public static class Portal
     internal static string Manifest(DataFolder data)
     {
         var version = $"0x{data.Version:x8}";
-        var ge = data.Files("client").Single(file => file.Path == "release/ge.exe");
+        var ge = data.Files("client").SingleOrDefault(file => file.Path == "release/ge.exe");
         var image = data.Files("selfupdate").Single();
         return new StringBuilder()
             .Append("[Channel]\nClientId=brararia-thai\n")
             .Append($"[Patch]\nVersion={version}\nVersionLimit={version}\nDomain={Base}patch/\n")
             .Append($"[SelfUpdate]\nVersion={data.Setting("Portal", "SelfUpdateVersion")}\nUrl={Content}{image.Sha256}\nSHA256={image.Sha256}\n")
             .Append("[Admission]\nEnabled=1\nBaseUrl=https://game-portal.example/gateway/\n")
-            .Append($"[Integrity]\nrelease/ge.exe={ge.Sha256}\n")
+            .Append(ge is null ? "" : $"[Integrity]\nrelease/ge.exe={ge.Sha256}\n")
             .ToString();
     }
 

@@ -1,0 +1,92 @@
+using Brararia.Launcher.Core;
+using Brararia.Stubs;
+
+namespace Brararia.Launcher.Tests;
+
+[Collection("stand-in")]
+public class InstallTests(StandInFixture standIn)
+{
+    private Task<InstallOffer> OfferAsync(HttpClient http) => ClientInstaller.PrepareAsync(http,
+        UpdateChannelTests.RootManifest, standIn.PublicKey, UpdateTrust.ClientId, new Version(1, 0), CancellationToken.None);
+
+    private static ClientMarker Installing(InstallOffer offer) =>
+        ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256, DateTimeOffset.UtcNow, false);
+
+    private Task<MaterializeResult> MaterializeAsync(string root, MaterializePlan plan, InstallOffer offer) =>
+        ClientInstaller.MaterializeAsync(root, plan, new RemoteContentSource(standIn.Http, offer.List.FilesBase),
+            standIn.Http, new DownloadBandwidthLimiter(), null, CancellationToken.None);
+
+    [Fact]
+    public async Task FreshInstallMaterializesTheListAndRepairRestoresIt()
+    {
+        var offer = await OfferAsync(standIn.Http);
+        Assert.Contains("terms of service", offer.TermsText);
+        using var client = new TempFolder();
+        ClientMarker.WriteUnsealed(client.Path, Installing(offer));
+        await MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer);
+
+        foreach (var file in offer.List.Files.Concat(offer.Defaults.Files.Select(f => new ClientFileEntry(f.Path, f.Length, f.Sha256))))
+            Assert.True(await PatchService.FileMatchesAsync(client[file.Path], file.Length, file.Sha256, CancellationToken.None), file.Path);
+        Assert.Equal(ClientMarkerState.Installed, ClientMarker.TryRead(client.Path)!.State);
+        Assert.Equal(offer.List.Version, new PatchService(client.Path, standIn.Http).ReadInstalledVersion());
+        Assert.False(PatchService.HasIncompleteTransactions(client.Path));
+        Assert.Equal(InstallFolderContent.ExistingClient, InstallFolderRules.Classify(client.Path));
+
+        // A repair brings back a changed and a missing file and keeps the player's own settings.
+        client.Write("release/data.txt", "changed by the player");
+        File.Delete(client["ge/common.ipf"]);
+        client.Write("launcher.settings.json", "{\"gameDirectory\":\".\"}");
+        var marker = ClientMarker.TryRead(client.Path)!;
+        await MaterializeAsync(client.Path, ClientInstaller.BuildRepairPlan(offer, client.Path, marker), offer);
+        foreach (var file in offer.List.Files)
+            Assert.True(await PatchService.FileMatchesAsync(client[file.Path], file.Length, file.Sha256, CancellationToken.None), file.Path);
+        Assert.Equal("{\"gameDirectory\":\".\"}", File.ReadAllText(client["launcher.settings.json"]));
+    }
+
+    [Fact]
+    public async Task AnOfferWithoutItsListIsListMissing()
+    {
+        using var copy = new TempFolder();
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(StandInFixture.RepositoryRoot, "stubs"), "*", SearchOption.AllDirectories)
+                     .Where(path => path.Contains("/data/") || path.Contains("/keys/")))
+            copy.Write(Path.GetRelativePath(Path.Combine(StandInFixture.RepositoryRoot, "stubs"), file), File.ReadAllText(file));
+        Directory.Delete(copy["data/client"], true);
+        await using var bare = await StandIn.StartAsync(copy["data"]);
+        using var http = bare.CreateClient();
+        var error = await Assert.ThrowsAsync<ClientInstallException>(() => OfferAsync(http));
+        Assert.Equal(InstallCodes.ListMissing, error.Code);
+    }
+
+    [Fact]
+    public async Task UninstallRemovesOurClientAndRefusesAnotherFolder()
+    {
+        var offer = await OfferAsync(standIn.Http);
+        using var client = new TempFolder();
+        await MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer);
+        client.Write("release/user/keep.cfg", "player file");
+        var plan = UninstallPlan.Build(client.Path);
+        Assert.Contains("release/ge.exe", plan.Delete);
+        Assert.Contains("release/user/keep.cfg", plan.Keep);
+        Assert.Empty(plan.Apply().Failed);
+        plan.RemoveLockAndEmptyFolders();
+        Assert.False(File.Exists(client["release/ge.exe"]));
+        Assert.True(File.Exists(client["release/user/keep.cfg"]));
+
+        using var other = new TempFolder();
+        other.Write("notes.txt", "someone else's");
+        Assert.Equal("not-ours", Assert.Throws<UninstallRefusedException>(() => UninstallPlan.Build(other.Path)).Reason);
+    }
+
+    [Fact]
+    public async Task AContendedFolderIsBusy()
+    {
+        var offer = await OfferAsync(standIn.Http);
+        using var client = new TempFolder();
+        using var held = GameInstallationLease.TryAcquire(client.Path);
+        Assert.NotNull(held);
+        Assert.Null(GameInstallationLease.TryAcquire(client.Path));
+        var error = await Assert.ThrowsAsync<ClientInstallException>(() =>
+            MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer));
+        Assert.Equal(InstallCodes.Busy, error.Code);
+    }
+}
