@@ -293,7 +293,7 @@ public sealed partial class LanguagePackService
     }
 
     static bool ValidArchive(LanguageArchive archive) =>
-        archive.Sha256 is { Length: 64 } sha && sha.All(c => char.IsAsciiDigit(c) || char.IsAsciiHexDigitLower(c))
+        archive.Sha256 is { Length: 64 } sha && sha.All(char.IsAsciiHexDigitLower)
         && archive.Length is > 0 and <= LanguagePackCatalog.MaximumArchiveBytes;
 }
 

@@ -134,10 +134,11 @@ public sealed class LocalGameRelay : IAsyncDisposable
                     await Task.WhenAll(outbound, inbound);
                 }
                 catch (Exception ex) when (ex is OperationCanceledException or IOException or WebSocketException
-                    or ObjectDisposedException) { }
+                    or ObjectDisposedException or InvalidDataException) { }
             }
             catch (Exception ex) when (ex is OperationCanceledException or IOException or WebSocketException
-                or SocketException or InvalidOperationException or HttpRequestException or System.Text.Json.JsonException)
+                or SocketException or InvalidOperationException or HttpRequestException or System.Text.Json.JsonException
+                or InvalidDataException)
             {
                 // Failures during shutdown are expected and are not reported.
                 if (!_stop.IsCancellationRequested) ConnectionFailed?.Invoke();

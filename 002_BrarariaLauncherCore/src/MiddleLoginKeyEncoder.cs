@@ -20,7 +20,7 @@ public static class MiddleLoginKeyEncoder
     /// <summary>The account with the gateway's native ticket (32 upper-case hex digits).</summary>
     public static string Encode(string account, string nativeTicket)
     {
-        if (nativeTicket is not { Length: 32 } || !nativeTicket.All(c => char.IsAsciiHexDigitUpper(c) || char.IsAsciiDigit(c)))
+        if (nativeTicket is not { Length: 32 } || !nativeTicket.All(char.IsAsciiHexDigitUpper))
             throw new ArgumentException("The native ticket must be 32 upper-case hex digits.", nameof(nativeTicket));
         return Token(RequireAccount(account) + ":" + nativeTicket);
     }

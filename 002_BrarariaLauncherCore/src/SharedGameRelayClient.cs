@@ -380,7 +380,8 @@ public sealed class SharedGameRelayClient : IAsyncDisposable
                     completion.TrySetResult(message);
             }
         }
-        catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException or JsonException)
+        catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException or JsonException
+                                              or InvalidDataException)
         {
             foreach (var completion in _requests.Values)
                 completion.TrySetException(

@@ -34,19 +34,24 @@ public sealed class DataFolder(string root)
         Directory.EnumerateFiles(Root, "*", SearchOption.AllDirectories)
             .FirstOrDefault(path => Hash(path) == sha256);
 
-    /// <summary>A [section] key of portal.ini.</summary>
-    public string Setting(string section, string key)
+    /// <summary>A section of portal.ini, read now.</summary>
+    public IReadOnlyDictionary<string, string> Section(string section)
     {
+        var values = new Dictionary<string, string>(StringComparer.Ordinal);
         var current = "";
         foreach (var raw in File.ReadAllLines(System.IO.Path.Combine(Root, "portal.ini")))
         {
             var line = raw.Trim();
             if (line.StartsWith('[')) current = line.Trim('[', ']');
-            else if (current == section && line.StartsWith(key + "=", StringComparison.Ordinal))
-                return line[(key.Length + 1)..];
+            else if (current == section && line.IndexOf('=') is > 0 and var split)
+                values[line[..split]] = line[(split + 1)..];
         }
-        throw new InvalidDataException($"portal.ini has no [{section}] {key}.");
+        return values;
     }
+
+    /// <summary>A [section] key of portal.ini.</summary>
+    public string Setting(string section, string key) =>
+        Section(section).TryGetValue(key, out var value) ? value : throw new InvalidDataException($"portal.ini has no [{section}] {key}.");
 
     public uint Version => uint.Parse(Setting("Portal", "Version")[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture);
 

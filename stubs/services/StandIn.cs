@@ -17,19 +17,23 @@ public sealed class StandIn : IAsyncDisposable
 {
     /// <summary>The host names the stand-in answers for.</summary>
     public static readonly string[] Hosts =
-        ["game-portal.example", "dl.updates.example", "test-gateway.game-portal.example"];
+        ["game-portal.example", "dl.updates.example", "test-gateway.game-portal.example", "localhost"];
 
     private readonly WebApplication _app;
 
-    private StandIn(WebApplication app, X509Certificate2 certificate, DataFolder data)
+    private StandIn(WebApplication app, X509Certificate2 certificate, DataFolder data, GameServer game, Gateway gateway)
     {
         _app = app;
         Certificate = certificate;
         Data = data;
+        Game = game;
+        Gateway = gateway;
     }
 
     public X509Certificate2 Certificate { get; }
     public DataFolder Data { get; }
+    public GameServer Game { get; }
+    public Gateway Gateway { get; }
     public int Port { get; private set; }
 
     /// <summary>Starts on loopback; port 0 picks a free one.</summary>
@@ -42,9 +46,11 @@ public sealed class StandIn : IAsyncDisposable
         builder.WebHost.UseKestrel(options =>
             options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(certificate)));
         var app = builder.Build();
-        var standIn = new StandIn(app, certificate, data);
+        var game = new GameServer();
+        var standIn = new StandIn(app, certificate, data, game, new Gateway(data, game));
         app.UseWebSockets();
         Portal.Map(app, data);
+        standIn.Gateway.Map(app);
         await app.StartAsync();
         standIn.Port = new Uri(app.Urls.First()).Port;
         return standIn;
@@ -78,6 +84,7 @@ public sealed class StandIn : IAsyncDisposable
     {
         await _app.StopAsync();
         await _app.DisposeAsync();
+        Game.Dispose();
         Certificate.Dispose();
     }
 
