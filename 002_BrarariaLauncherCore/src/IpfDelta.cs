@@ -38,6 +38,71 @@ public sealed record IpfDeltaDescriptor
     public List<IpfDeltaOperation> Operations { get; init; } = [];
 }
 
+/// <summary>Reads and checks the "brararia-ipf-delta-v1" descriptor.</summary>
+public static class IpfDelta
+{
+    /// <summary>The segment source that copies bytes of the base archive.</summary>
+    public const string BaseSource = "base";
+    public const string PayloadSource = "payload";
+
+    /// <summary>
+    /// Parses the descriptor (default property names) and refuses anything its consumer cannot
+    /// rely on: digests, lengths, segments that exactly cover the result, operation keys.
+    /// </summary>
+    public static IpfDeltaDescriptor ParseDescriptor(byte[] utf8Json)
+    {
+        IpfDeltaDescriptor delta;
+        try
+        {
+            delta = JsonSerializer.Deserialize<IpfDeltaDescriptor>(utf8Json)
+                ?? throw new InvalidDataException("IPF delta descriptor is empty.");
+        }
+        catch (JsonException e)
+        {
+            throw new InvalidDataException("IPF delta descriptor is malformed.", e);
+        }
+        if (delta.Format != IpfDeltaDescriptor.FormatName || !IsSha256(delta.BaseSha256) || !IsSha256(delta.ResultSha256)
+            || !IsSha256(delta.PayloadSha256) || !IsLength(delta.BaseLength) || !IsLength(delta.ResultLength)
+            || !IsLength(delta.PayloadLength) || delta.Segments is null || delta.Operations is null)
+            throw new InvalidDataException("IPF delta descriptor header is invalid.");
+        long covered = 0;
+        foreach (var segment in delta.Segments)
+        {
+            var limit = segment?.Source switch
+            {
+                PayloadSource => delta.PayloadLength,
+                BaseSource => delta.BaseLength,
+                _ => throw new InvalidDataException("IPF delta segment has an unknown source."),
+            };
+            if (segment.Offset < 0 || segment.Length <= 0 || segment.Length > limit - segment.Offset || !IsSha256(segment.Sha256))
+                throw new InvalidDataException("IPF delta segment is out of range.");
+            covered = checked(covered + segment.Length);
+        }
+        if (covered != delta.ResultLength)
+            throw new InvalidDataException("IPF delta segments do not cover the result exactly.");
+        var keys = new HashSet<(string, int)>();
+        foreach (var operation in delta.Operations)
+        {
+            byte[] name;
+            try { name = Convert.FromBase64String(operation?.RawNameBase64 ?? ""); }
+            catch (FormatException e) { throw new InvalidDataException("IPF delta operation name is not Base64.", e); }
+            if (operation!.Kind is null || name.Length is < 1 or > ushort.MaxValue
+                || operation.BaseOccurrence < 0 || operation.ResultOccurrence < 0
+                || (operation.BaseOccurrence is null) != (operation.BaseRecordSha256 is null)
+                || (operation.ResultOccurrence is null) != (operation.ResultRecordSha256 is null)
+                || operation.BaseRecordSha256 is { } baseHash && !IsSha256(baseHash)
+                || operation.ResultRecordSha256 is { } resultHash && !IsSha256(resultHash)
+                || operation.ResultOccurrence is { } occurrence && !keys.Add((operation.RawNameBase64, occurrence)))
+                throw new InvalidDataException("IPF delta operation is invalid.");
+        }
+        return delta;
+    }
+
+    private static bool IsSha256(string? value) => value is { Length: 64 } && value.All(Uri.IsHexDigit);
+
+    private static bool IsLength(long value) => value is >= 0 and <= 0xFFFFFFFE;
+}
+
 public sealed record IpfDeltaSegment
 {
     [JsonRequired]

@@ -22,10 +22,14 @@ public static class Portal
             version == $"{data.Version:x8}" && data.Files("client").Count > 0
                 ? Signed(data, FileList(data)) : Results.NotFound());
         portal.MapGet("/files/client-defaults.json", () => Signed(data, Defaults(data)));
-        portal.MapGet("/content/{sha256}", (string sha256) =>
-            data.FindContent(sha256) is { } path
-                ? Results.File(path, "application/octet-stream", enableRangeProcessing: true)
-                : Results.NotFound());
+        portal.MapGet("/lang/lang-0x{version}.json", (string version) =>
+            version == $"{data.Version:x8}" ? Signed(data, LanguageCatalog(data)) : Results.NotFound());
+        // Every file by its SHA-256, under content/ and, for the English game text, files/.
+        foreach (var folder in new[] { "/content/{sha256}", "/files/{sha256}" })
+            portal.MapGet(folder, (string sha256) =>
+                data.FindContent(sha256) is { } path
+                    ? Results.File(path, "application/octet-stream", enableRangeProcessing: true)
+                    : Results.NotFound());
     }
 
     internal static IResult Signed(DataFolder data, string payload) =>
@@ -50,6 +54,15 @@ public static class Portal
         var files = data.Files("client");
         return $"[Channel]\nClientId=brararia-thai-files\n[Files]\nVersion=0x{data.Version:x8}\nBase={Content}\nCount={files.Count}\n[List]\n"
                + string.Concat(files.Select(file => $"{file.Sha256} {file.Length} {file.Path}\n"));
+    }
+
+    /// <summary>The signed language catalog: English is the client's own archive, each lang/ folder a pack.</summary>
+    internal static string LanguageCatalog(DataFolder data)
+    {
+        var english = data.Files("client").Single(file => file.Path == "ge/dictionary.ipf");
+        return $"[Channel]\nClientId=brararia-thai-lang\n[Language]\nVersion=0x{data.Version:x8}\nArchive=ge/dictionary.ipf\n"
+               + $"English={english.Sha256} {english.Length}\nBase={Content}\n[Packs]\n"
+               + string.Concat(data.Files("lang").Select(pack => $"{pack.Path.Split('/')[0]}={pack.Sha256} {pack.Length}\n"));
     }
 
     internal static string Defaults(DataFolder data)
