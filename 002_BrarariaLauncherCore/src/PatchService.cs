@@ -77,8 +77,8 @@ public sealed class PatchService
         var received = new long[distinct.Count];
         void Report()
         {
-            var done = Interlocked.Read(ref received[0]);
-            for (var i = 1; i < received.Length; i++) done += Interlocked.Read(ref received[i]);
+            long done = 0;
+            for (var i = 0; i < received.Length; i++) done += Interlocked.Read(ref received[i]);
             lock (telemetry)
                 if (telemetry.ShouldReport(done, total, out var speed, out var remaining))
                     progress?.Report(new PatchProgress("Downloading game files",

@@ -158,10 +158,10 @@ namespace Brararia.Launcher.Core
             // with the trailing slash required.
             if (channel.PatchBaseUri.Scheme != Uri.UriSchemeHttps
                 || !channel.PatchBaseUri.IdnHost.Equals(
-                    "dl.patch-server.example",
+                    TestChannelTrust.GatedHost,
                     StringComparison.OrdinalIgnoreCase)
                 || !channel.PatchBaseUri.IsDefaultPort
-                || channel.PatchBaseUri.AbsolutePath is not "/updates/solacetest/patch/")
+                || channel.PatchBaseUri.AbsolutePath is not TestChannelTrust.PatchPrefix)
             {
                 throw new InvalidDataException(
                     "The BrarariaTest channel's patches are outside the gated prefix.");

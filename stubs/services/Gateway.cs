@@ -180,6 +180,9 @@ public sealed class Gateway(DataFolder data, GameServer game)
         try { await inbound; } catch (Exception e) when (e is OperationCanceledException or IOException or WebSocketException) { }
     }
 
+    /// <summary>True for the Bearer token of a live BrarariaTest (direct native) session.</summary>
+    public bool IsTestSession(HttpRequest request) => Authorized(request) is { Native: true };
+
     private Session? Authorized(HttpRequest request) =>
         Bearer(request) is { } token && _sessions.TryGetValue(token, out var session) && session.Expires > DateTimeOffset.UtcNow
             ? session : null;

@@ -46,6 +46,8 @@ public static class Portal
             .Append($"[SelfUpdate]\nVersion={data.Setting("Portal", "SelfUpdateVersion")}\nUrl={Content}{image.Sha256}\nSHA256={image.Sha256}\n")
             .Append("[Admission]\nEnabled=1\nBaseUrl=https://game-portal.example/gateway/\n")
             .Append(ge is null ? "" : $"[Integrity]\nrelease/ge.exe={ge.Sha256}\n")
+            .Append($"[ConnectionCheck]\nHost={data.Setting("ConnectionCheck", "Host")}\nBarrackPort={data.Setting("ConnectionCheck", "BarrackPort")}\n")
+            .Append($"[TestChannel]\nManifestUrl={TestChannel.Base}manifest.json\n")
             .ToString();
     }
 

@@ -51,6 +51,7 @@ public sealed class StandIn : IAsyncDisposable
         app.UseWebSockets();
         Portal.Map(app, data);
         standIn.Gateway.Map(app);
+        TestChannel.Map(app, data, standIn.Gateway);
         await app.StartAsync();
         standIn.Port = new Uri(app.Urls.First()).Port;
         return standIn;

@@ -1,0 +1,87 @@
+using Brararia.Launcher.Core;
+
+namespace Brararia.Launcher.Tests;
+
+[Collection("stand-in")]
+public class TestClientTests(StandInFixture standIn)
+{
+    private static readonly Uri ChannelManifest = new(Brararia.Stubs.TestChannel.Base + "manifest.json");
+
+    /// <summary>A live client installed from the stand-in, and its signed manifest.</summary>
+    private async Task<(TempFolder Live, LegacyManifest Manifest)> LiveClientAsync()
+    {
+        var offer = await ClientInstaller.PrepareAsync(standIn.Http, UpdateChannelTests.RootManifest, standIn.PublicKey,
+            UpdateTrust.ClientId, new Version(1, 0), CancellationToken.None);
+        var live = new TempFolder();
+        await ClientInstaller.MaterializeAsync(live.Path,
+            ClientInstaller.BuildFreshPlan(offer, ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256, DateTimeOffset.UtcNow, false)),
+            new RemoteContentSource(standIn.Http, offer.List.FilesBase), standIn.Http, new DownloadBandwidthLimiter(), null, CancellationToken.None);
+        return (live, offer.Latest);
+    }
+
+    /// <summary>The BrarariaTest session token, through the live gateway's test access.</summary>
+    private async Task<string> TestSessionTokenAsync(string testGameSha256)
+    {
+        var live = new AuthAdmissionClient(standIn.Http, new Uri("https://game-portal.example/gateway/"));
+        var session = await live.SignInAsync(new SignInRequest("player", "brararia-secret", HardwareIdentity.Collect(), testGameSha256), default);
+        var profile = await live.GetAvailableTestServerAsync(session, default);
+        var access = await live.CreateTestAccessAsync(session, profile, HardwareIdentity.Collect(), testGameSha256, default);
+        var test = await new AuthAdmissionClient(standIn.Http, new Uri(profile.AuthGatewayBaseUrl))
+            .ExchangeTestAccessAsync(access, HardwareIdentity.Collect(), testGameSha256, default);
+        Assert.True(test.DirectNative);
+        return test.SessionToken;
+    }
+
+    private TestFlowContext Context(TestClientRoot root, string bearer) => new(root, standIn.Http,
+        new HttpClient(new GatedChannelHandler(() => bearer, standIn.Services.CreateHandler())),
+        standIn.PublicKey, TestChannelKey.PublicKey, new DownloadBandwidthLimiter(), new Progress<PatchProgress>(),
+        _ => Task.FromResult(false));
+
+    [Fact]
+    public async Task SeedPrepareRebuildAndRemoveLeaveTheLiveClientAlone()
+    {
+        var (live, manifest) = await LiveClientAsync();
+        using var _ = live;
+        using var test = new TempFolder();
+        var root = TestClientRoot.Create(live.Path, test["BrarariaTest"]);
+        var bearer = await TestSessionTokenAsync(manifest.Integrity["release/ge.exe"]);
+        var context = Context(root, bearer);
+        var liveFiles = Directory.GetFiles(live.Path, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText);
+
+        var copied = await TestClientFlow.EnsureCopiedAsync(context, manifest, manifest.LatestVersion, default);
+        Assert.Equal(ClientMarkerState.Seeding, copied.State);
+        Assert.Equal(File.ReadAllText(live["release/ge.exe"]), File.ReadAllText(Path.Combine(root.Root, "release/ge.exe")));
+        var snapshot = await TestClientFlow.FetchChannelAsync(context, ChannelManifest, default);
+        Assert.Equal(TestPreparation.Sealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));
+        Assert.Equal(ClientMarkerState.Sealed, root.ReadMarker()!.State);
+        Assert.Equal(TestPreparation.AlreadySealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));
+        Assert.Equal(manifest.Integrity["release/ge.exe"], await TestClientFlow.ExecutableHashAsync(root, default));
+
+        // A rebuild from live restores a file the test copy lost.
+        File.Delete(Path.Combine(root.Root, "release/data.txt"));
+        await TestClientFlow.RebuildFromLiveAsync(context, manifest, manifest.LatestVersion, default);
+        Assert.True(File.Exists(Path.Combine(root.Root, "release/data.txt")));
+
+        Assert.True(TestClientService.Remove(root) > 0);
+        Assert.False(Directory.Exists(root.Root));
+        Assert.Equal(liveFiles, Directory.GetFiles(live.Path, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText));
+    }
+
+    [Fact]
+    public async Task ForeignAndNestedFoldersAndARefusedTokenAreRefused()
+    {
+        var (live, manifest) = await LiveClientAsync();
+        using var _ = live;
+        Assert.Throws<TestClientException>(() => TestClientRoot.Create(live.Path, live["BrarariaTest"]));
+        using var other = new TempFolder();
+        other.Write("BrarariaTest/notes.txt", "someone else's");
+        var root = TestClientRoot.Create(live.Path, other["BrarariaTest"]);
+        var refused = Context(root, new string('x', 40));
+        var error = await Assert.ThrowsAsync<TestClientException>(() =>
+            TestClientFlow.EnsureCopiedAsync(refused, manifest, manifest.LatestVersion, default));
+        Assert.Equal(TestClientCodes.ForeignFolder, error.Code);
+        var denied = await Assert.ThrowsAsync<TestClientException>(() => TestClientFlow.FetchChannelAsync(refused, ChannelManifest, default));
+        Assert.Equal("TEST-CLIENT-CHANNEL-DENIED", denied.Code);
+        Assert.True(File.Exists(other["BrarariaTest/notes.txt"]));
+    }
+}
