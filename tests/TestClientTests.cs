@@ -19,8 +19,8 @@ public class TestClientTests(StandInFixture standIn)
         return (live, offer.Latest);
     }
 
-    /// <summary>The BrarariaTest session token, through the live gateway's test access.</summary>
-    private async Task<string> TestSessionTokenAsync(string testGameSha256)
+    /// <summary>The BrarariaTest session token, through the live gateway's test access; the profile's pin.</summary>
+    private async Task<(string Token, LauncherServerProfile Profile)> TestSessionAsync(string testGameSha256)
     {
         var live = new AuthAdmissionClient(standIn.Http, new Uri("https://game-portal.example/gateway/"));
         var session = await live.SignInAsync(new SignInRequest("player", "brararia-secret", HardwareIdentity.Collect(), testGameSha256), default);
@@ -29,7 +29,7 @@ public class TestClientTests(StandInFixture standIn)
         var test = await new AuthAdmissionClient(standIn.Http, new Uri(profile.AuthGatewayBaseUrl))
             .ExchangeTestAccessAsync(access, HardwareIdentity.Collect(), testGameSha256, default);
         Assert.True(test.DirectNative);
-        return test.SessionToken;
+        return (test.SessionToken, profile);
     }
 
     private TestFlowContext Context(TestClientRoot root, string bearer) => new(root, standIn.Http,
@@ -44,14 +44,17 @@ public class TestClientTests(StandInFixture standIn)
         using var _ = live;
         using var test = new TempFolder();
         var root = TestClientRoot.Create(live.Path, test["BrarariaTest"]);
-        var bearer = await TestSessionTokenAsync(manifest.Integrity["release/ge.exe"]);
+        var (bearer, profile) = await TestSessionAsync(manifest.Integrity["release/ge.exe"]);
         var context = Context(root, bearer);
+        var pinText = await new SignedChannel(standIn.Http).FetchTextAsync(new Uri(profile.PatchManifestUrl),
+            standIn.PublicKey, profile.UpdateClientId);
         var liveFiles = Directory.GetFiles(live.Path, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText);
 
         var copied = await TestClientFlow.EnsureCopiedAsync(context, manifest, manifest.LatestVersion, default);
         Assert.Equal(ClientMarkerState.Seeding, copied.State);
         Assert.Equal(File.ReadAllText(live["release/ge.exe"]), File.ReadAllText(Path.Combine(root.Root, "release/ge.exe")));
-        var snapshot = await TestClientFlow.FetchChannelAsync(context, ChannelManifest, default);
+        var snapshot = await TestClientFlow.FetchChannelAsync(context, TestChannelPolicy.ReadManifestUrl(pinText)!, default);
+        TestChannelPolicy.RequireIndependentClient(profile, LegacyManifest.Parse(pinText), snapshot);
         Assert.Equal(TestPreparation.Sealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));
         Assert.Equal(ClientMarkerState.Sealed, root.ReadMarker()!.State);
         Assert.Equal(TestPreparation.AlreadySealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));

@@ -127,8 +127,7 @@ internal static class SupportDiagnostics
             return DescribeRelayLaunchFailure(relayFailure.Failure);
         }
 
-        // Must come before the IOException check, because InvalidDataException derives from
-        // IOException.
+        // Checked before the IOException branch, so a data fault is never reported as an IO one.
         if (error is InvalidDataException)
         {
             return activity switch

@@ -29,3 +29,16 @@ internal enum TestLocalStateKind
     Copied,
     Ready
 }
+
+/// <summary>Where the local test client stands, as the server choice shows it.</summary>
+internal static class TestLocalState
+{
+    /// <summary>No marker: not prepared; an unfinished seed: incomplete; a finished copy: copied; sealed: ready.</summary>
+    public static TestLocalStateKind Of(ClientMarker? marker) => marker switch
+    {
+        null => TestLocalStateKind.NotPrepared,
+        { State: ClientMarkerState.Sealed } => TestLocalStateKind.Ready,
+        _ when TestClientService.IsCopied(marker) => TestLocalStateKind.Copied,
+        _ => TestLocalStateKind.Incomplete,
+    };
+}

@@ -24,6 +24,8 @@ public sealed class GameServer : IDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
+    public bool IsListening => !_stop.IsCancellationRequested;
+
     /// <summary>The accounts whose game has greeted this server, in order.</summary>
     public ConcurrentQueue<string> Greeted { get; } = new();
 

@@ -33,6 +33,17 @@ public sealed class Gateway(DataFolder data, GameServer game)
     public void Map(WebApplication app)
     {
         MapRealm(app.MapGroup("/gateway/v1"), test: false);
+        // The service status: the gateway answers, so login is online; zones are the game server.
+        app.MapGet("/gateway/v1/services/status", () =>
+        {
+            var zones = game.IsListening ? "online" : "offline";
+            var maintenance = data.Section("Status").GetValueOrDefault("Maintenance") == "1";
+            return Results.Json(new
+            {
+                state = maintenance ? "maintenance" : zones == "online" ? "online" : "degraded",
+                login = "online", zones, checkedAtUtc = DateTimeOffset.UtcNow,
+            });
+        });
         MapRealm(app.MapGroup("/v1").RequireHost(TestGatewayHost), test: true);
     }
 
@@ -86,8 +97,8 @@ public sealed class Gateway(DataFolder data, GameServer game)
                     {
                         id = "solacetest", name = "BrarariaTest",
                         authGatewayBaseUrl = $"https://{TestGatewayHost}/",
-                        patchManifestUrl = TestChannel.Base + "manifest.json",
-                        updateClientId = TestChannel.ClientId,
+                        patchManifestUrl = TestChannel.Pin,
+                        updateClientId = TestChannel.PinClientId,
                     },
                 },
             }));

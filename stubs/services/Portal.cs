@@ -47,7 +47,6 @@ public static class Portal
             .Append("[Admission]\nEnabled=1\nBaseUrl=https://game-portal.example/gateway/\n")
             .Append(ge is null ? "" : $"[Integrity]\nrelease/ge.exe={ge.Sha256}\n")
             .Append($"[ConnectionCheck]\nHost={data.Setting("ConnectionCheck", "Host")}\nBarrackPort={data.Setting("ConnectionCheck", "BarrackPort")}\n")
-            .Append($"[TestChannel]\nManifestUrl={TestChannel.Base}manifest.json\n")
             .ToString();
     }
 

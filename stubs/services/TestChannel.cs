@@ -13,11 +13,28 @@ public static class TestChannel
     public const string Base = "https://dl.updates.example/updates/solacetest/";
     public const string ClientId = "YOUR_TEST_CHANNEL_CLIENT_ID";
 
+    /// <summary>The signed pin on the public host: the test realm's admission and the gated manifest.</summary>
+    public const string Pin = "https://game-portal.example/updates/solacetest/pin.json";
+    public const string PinClientId = "brararia-solacetest";
+
     public static void Map(WebApplication app, DataFolder data, Gateway gateway)
     {
+        app.MapGet("/updates/solacetest/pin.json", () => Portal.Signed(data, PinManifest(data)))
+            .RequireHost("game-portal.example");
         app.MapGet("/updates/solacetest/manifest.json", (HttpRequest request) =>
                 gateway.IsTestSession(request) ? Portal.Signed(data, Manifest(data)) : Results.Unauthorized())
             .RequireHost("dl.updates.example");
+    }
+
+    internal static string PinManifest(DataFolder data)
+    {
+        var version = $"0x{data.Version:x8}";
+        var check = data.Section("ConnectionCheck");
+        var ge = data.Files("client").Single(file => file.Path == "release/ge.exe");
+        return $"[Channel]\nClientId={PinClientId}\n[Patch]\nVersion={version}\nVersionLimit={version}\nDomain={Portal.Base}patch/\n"
+               + "[Admission]\nEnabled=1\nBaseUrl=https://test-gateway.game-portal.example/\n"
+               + $"[ConnectionCheck]\nHost={check["Host"]}\nBarrackPort={check["BarrackPort"]}\n"
+               + $"[Integrity]\nrelease/ge.exe={ge.Sha256}\n[TestChannel]\nManifestUrl={Base}manifest.json\n";
     }
 
     internal static string Manifest(DataFolder data)
