@@ -48,11 +48,17 @@ public class TestClientTests(StandInFixture standIn)
         var context = Context(root, bearer);
         var pinText = await new SignedChannel(standIn.Http).FetchTextAsync(new Uri(profile.PatchManifestUrl),
             standIn.PublicKey, profile.UpdateClientId);
-        var liveFiles = Directory.GetFiles(live.Path, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText);
 
+        // A default the player changed in live comes from the store instead; player files come as they are.
+        live.Write("release/serverlist_local.xml", "changed by the player");
+        live.Write("release/user/keys.cfg", "player keys");
         var copied = await TestClientFlow.EnsureCopiedAsync(context, manifest, manifest.LatestVersion, default);
+        Assert.Equal(File.ReadAllText(Path.Combine(StandInFixture.DataFolder, "defaults/release/serverlist_local.xml")),
+            File.ReadAllText(Path.Combine(root.Root, "release/serverlist_local.xml")));
+        Assert.Equal("player keys", File.ReadAllText(Path.Combine(root.Root, "release/user/keys.cfg")));
         Assert.Equal(ClientMarkerState.Seeding, copied.State);
         Assert.Equal(File.ReadAllText(live["release/ge.exe"]), File.ReadAllText(Path.Combine(root.Root, "release/ge.exe")));
+        var liveFiles = Directory.GetFiles(live.Path, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText);
         var snapshot = await TestClientFlow.FetchChannelAsync(context, TestChannelPolicy.ReadManifestUrl(pinText)!, default);
         TestChannelPolicy.RequireIndependentClient(profile, LegacyManifest.Parse(pinText), snapshot);
         Assert.Equal(TestPreparation.Sealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));

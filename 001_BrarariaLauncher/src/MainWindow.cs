@@ -105,6 +105,12 @@ internal sealed class MainWindow : Window
                  {
                      Label("Main.account"), _account, Label("Main.password"), _password, Row(_signIn, _signOut), _signedIn, _standing, _play,
                      Action("Main.checkUpdates", LauncherActivity.Update, CheckUpdatesAsync),
+                     Action("Main.gameSettings", LauncherActivity.Settings, _ =>
+                     {
+                         new GameLaunchService(_settings).OpenSettings().Dispose();
+                         return Task.CompletedTask;
+                     }),
+                     Action("Main.connection", LauncherActivity.Other, CheckConnectionAsync),
                      Action("Main.repair", LauncherActivity.Update, RepairAsync),
                      Action("Main.testClient", LauncherActivity.Settings, SetUpTestClientAsync),
                      Action("Main.testRebuild", LauncherActivity.Settings, token => TestClientActionAsync(TestClientAction.Rebuild, token)),
@@ -255,22 +261,28 @@ internal sealed class MainWindow : Window
             _store.RecordLastRealm(_root, useTest ? TestRealm : "brararia");
             if (choice.Kr64Chosen is bool kr64) _store.RecordKr64Client(_root, kr64);
         }
-        using var game = useTest
+        var game = useTest
             ? await StartTestGameAsync(session!, TestClientRoot.Create(_root, test!.TestRoot), token)
             : await StartLiveGameAsync(session, token);
         UiText.SetText(_status, "Main.playing");
-        // The news panel sleeps while the game runs.
+        // The news panel sleeps while the game runs; the launcher stays usable.
         _newsSurface.SetEconomyVisibility(hidden: true);
         var suspended = await _newsSurface.SuspendAsync();
-        try
+        _ = game.WaitForExitAsync().ContinueWith(_ => Dispatcher.BeginInvoke(() =>
         {
-            await game.WaitForExitAsync(token);
-        }
-        finally
-        {
+            game.Dispose();
             if (suspended) _newsSurface.Resume();
             _newsSurface.SetEconomyVisibility(hidden: false);
-        }
+            _status.Text = "";
+        }), TaskScheduler.Default);
+    }
+
+    /// <summary>How the signed channel's game endpoint answers from here.</summary>
+    private async Task CheckConnectionAsync(CancellationToken token)
+    {
+        if (_manifest.ConnectionCheckEndpoint is not { } endpoint) return;
+        var result = (await new GameConnectionChecker().CheckAsync([endpoint], token)).Endpoints[0];
+        UiText.SetText(_status, "Main.connectionResult", endpoint.Label, result.Tcp.Outcome, result.Tcp.Milliseconds ?? 0, result.Ping.Replies, result.Ping.Attempts);
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ public sealed class LauncherSettings
     public bool UseMiddleLogin { get; set; }
 
     /// <summary>The game's settings program, relative to the game folder.</summary>
-    public string SettingsExecutable { get; set; } = "";
+    public string SettingsExecutable { get; set; } = "release/geConfig.exe";
 
     public string? PatchManifestUrl { get; set; }
 
