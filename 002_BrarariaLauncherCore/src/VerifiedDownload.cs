@@ -188,7 +188,8 @@ internal static partial class VerifiedDownload
         }
     }
 
-    private static async Task<FileStream> AcquireFileLockAsync(
+    /// <summary>An exclusive lock file, waited for while another holder has it.</summary>
+    internal static async Task<FileStream> AcquireFileLockAsync(
         string path,
         CancellationToken token
     )
