@@ -1,7 +1,8 @@
 // Stand-in services program entry: dotnet run --project stubs/services -- [--data DIR] [--port N]
+// (dotnet run starts in stubs/services, so the default data folder is ../data).
 using Brararia.Stubs;
 
-var data = Path.Combine("stubs", "data");
+var data = Path.Combine("..", "data");
 var port = 8443;
 for (var i = 0; i + 1 < args.Length; i += 2)
 {
