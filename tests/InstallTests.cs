@@ -72,9 +72,29 @@ public class InstallTests(StandInFixture standIn)
         Assert.False(File.Exists(client["release/ge.exe"]));
         Assert.True(File.Exists(client["release/user/keep.cfg"]));
 
+        // The helper copy that runs the removal from outside the folder.
+        var self = client.Write("launcher/BrarariaLauncher.exe", "MZ running launcher");
+        var helper = UninstallPlan.PrepareHelper(self, client["helper"]);
+        Assert.Equal("MZ running launcher", File.ReadAllText(helper));
+        UninstallPlan.CleanStaleHelper(self, client["helper"]);
+        Assert.False(File.Exists(helper));
+
         using var other = new TempFolder();
         other.Write("notes.txt", "someone else's");
         Assert.Equal("not-ours", Assert.Throws<UninstallRefusedException>(() => UninstallPlan.Build(other.Path)).Reason);
+    }
+
+    [Fact]
+    public async Task TheSignedLauncherIsPlacedInTheFolder()
+    {
+        var offer = await OfferAsync(standIn.Http);
+        using var folder = new TempFolder();
+        var self = folder.Write("installer/Setup.exe", "MZ an older unsigned installer");
+        var (path, sha256) = await ClientInstaller.PlaceLauncherAsync(self, new Version(1, 0), offer.Root.SelfUpdate,
+            folder["client"], standIn.Http, new DownloadBandwidthLimiter(), null, CancellationToken.None);
+        Assert.Equal(offer.Root.SelfUpdate!.Sha256, sha256);
+        Assert.Equal(Path.Combine(folder["client"], "BrarariaLauncher.exe"), path);
+        Assert.Equal(sha256, await ClientInstaller.HashAsync(path));
     }
 
     [Fact]

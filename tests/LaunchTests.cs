@@ -30,6 +30,10 @@ public class LaunchTests(StandInFixture standIn)
         var gateway = Gateway();
         var session = await gateway.SignInAsync(Request("tester", "brararia-tester"), CancellationToken.None);
         Assert.Equal("tester", session.MemberId);
+        using var names = new TempFolder();
+        var accounts = new SavedAccountNamesStore(names.Path);
+        Assert.True(accounts.Remember(session.MemberId));
+        Assert.Equal(["tester"], new SavedAccountNamesStore(names.Path).Load());
         await SessionHeartbeatPolicy.SendAsync(token => gateway.HeartbeatAsync(session, token), CancellationToken.None);
         var standing = await gateway.GetStandingAsync(session, CancellationToken.None);
         Assert.Equal(1, standing!.ActiveStrikes);

@@ -92,5 +92,20 @@ public class TestClientTests(StandInFixture standIn)
         var denied = await Assert.ThrowsAsync<TestClientException>(() => TestClientFlow.FetchChannelAsync(refused, ChannelManifest, default));
         Assert.Equal("TEST-CLIENT-CHANNEL-DENIED", denied.Code);
         Assert.True(File.Exists(other["BrarariaTest/notes.txt"]));
+
+        // A sign-in refused for an executable the pin does not approve names its recovery.
+        var refusal = new InvalidOperationException("Sign-in was refused. Check your account details.");
+        Assert.Equal(TestClientCodes.ExeNotApproved,
+            Assert.IsType<TestClientException>(TestClientFlow.MapTestAccessRefusal(refusal, new string('0', 64), manifest)).Code);
+        Assert.Same(refusal, TestClientFlow.MapTestAccessRefusal(refusal, manifest.Integrity["release/ge.exe"], manifest));
+
+        // A live archive the list does not name is moved aside, not deleted.
+        live.Write("ge/extra.ipf", "a mod archive");
+        var list = (await TestClientService.FetchLiveListAsync(new SignedChannel(standIn.Http), manifest, standIn.PublicKey)).List;
+        Assert.Equal(["ge/extra.ipf"], TestClientService.UnlistedLiveArchives(live.Path, list));
+        TestClientService.MoveAsideLiveArchives(live.Path, list, ["ge/extra.ipf"]);
+        Assert.Empty(TestClientService.UnlistedLiveArchives(live.Path, list));
+        Assert.Contains(Directory.EnumerateFiles(live["_brararia_removed"], "*", SearchOption.AllDirectories),
+            path => File.ReadAllText(path) == "a mod archive");
     }
 }
