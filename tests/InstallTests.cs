@@ -64,6 +64,10 @@ public class InstallTests(StandInFixture standIn)
         using var client = new TempFolder();
         await MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer);
         client.Write("release/user/keep.cfg", "player file");
+        // A materialize run interrupted while placing files blocks the uninstall.
+        client.Write(".brararia-transaction.json", "{\"state\":\"Pending\"}");
+        Assert.Equal("transaction", Assert.Throws<UninstallRefusedException>(() => UninstallPlan.Build(client.Path)).Reason);
+        File.Delete(client[".brararia-transaction.json"]);
         var plan = UninstallPlan.Build(client.Path);
         Assert.Contains("release/ge.exe", plan.Delete);
         Assert.Contains("release/user/keep.cfg", plan.Keep);

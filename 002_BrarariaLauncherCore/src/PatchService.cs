@@ -6,14 +6,16 @@ namespace Brararia.Launcher.Core;
 
 /// <summary>
 /// Brings a client folder to a <see cref="MaterializePlan" />: every listed file is acquired into
-/// the folder's stage, verified, and only then placed. The run is a transaction: its journal says
-/// Pending until the plan's marker (sealed ones included) is written last, so an interrupted run
-/// is seen as incomplete. The caller holds the folder's <see cref="GameInstallationLease" />.
+/// the folder's stage (resumable), verified, and only then placed. Placing is a transaction: its
+/// journal says Pending until the plan's marker (sealed ones included) is written last, so a run
+/// interrupted while placing is seen as incomplete. The caller holds the folder's
+/// <see cref="GameInstallationLease" />.
 /// </summary>
 public sealed class PatchService
 {
     private const string JournalName = ".brararia-transaction.json";
-    private const string StageFolder = ".brararia-stage";
+    /// <summary>The launcher's own download area in a client (reserved, and removed on uninstall).</summary>
+    private const string StageFolder = "Patch";
     private const string VersionFile = "LauncherVersion.ini";
     private const int MaximumVersionFileBytes = 64 * 1024;
 
@@ -71,7 +73,6 @@ public sealed class PatchService
         var distinct = pending.Select(p => p.File).DistinctBy(f => f.Sha256.ToLowerInvariant()).ToList();
         long total = distinct.Sum(f => f.Length);
         StorageCapacity.EnsureFree(_root, total, "the game files");
-        WriteJournal("Pending");
 
         var telemetry = new PatchTransferTelemetry();
         var received = new long[distinct.Count];
@@ -102,6 +103,8 @@ public sealed class PatchService
             });
         Report();
 
+        // From here the folder changes, so the run counts as incomplete until its marker is written.
+        WriteJournal("Pending");
         progress?.Report(new PatchProgress("Placing game files", 100));
         var placed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (file, target) in pending)
