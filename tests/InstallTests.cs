@@ -16,14 +16,25 @@ public class InstallTests(StandInFixture standIn)
         ClientInstaller.MaterializeAsync(root, plan, new RemoteContentSource(standIn.Http, offer.List.FilesBase),
             standIn.Http, new DownloadBandwidthLimiter(), null, CancellationToken.None);
 
+    /// <summary>A fresh install as the wizard runs it: the folder marked first, then materialized.</summary>
+    internal static async Task InstallAsync(string root, InstallOffer offer, HttpClient http)
+    {
+        var marker = ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256, DateTimeOffset.UtcNow, false);
+        ClientMarker.WriteUnsealed(root, marker);
+        await ClientInstaller.MaterializeAsync(root, ClientInstaller.BuildFreshPlan(offer, marker),
+            new RemoteContentSource(http, offer.List.FilesBase), http, new DownloadBandwidthLimiter(), null, CancellationToken.None);
+    }
+
     [Fact]
     public async Task FreshInstallMaterializesTheListAndRepairRestoresIt()
     {
         var offer = await OfferAsync(standIn.Http);
         Assert.Contains("terms of service", offer.TermsText);
         using var client = new TempFolder();
-        ClientMarker.WriteUnsealed(client.Path, Installing(offer));
-        await MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer);
+        var unmarked = await Assert.ThrowsAsync<ClientInstallException>(() =>
+            MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer));
+        Assert.Equal(InstallCodes.Folder, unmarked.Code);
+        await InstallAsync(client.Path, offer, standIn.Http);
 
         foreach (var file in offer.List.Files.Concat(offer.Defaults.Files.Select(f => new ClientFileEntry(f.Path, f.Length, f.Sha256))))
             Assert.True(await PatchService.FileMatchesAsync(client[file.Path], file.Length, file.Sha256, CancellationToken.None), file.Path);
@@ -62,7 +73,7 @@ public class InstallTests(StandInFixture standIn)
     {
         var offer = await OfferAsync(standIn.Http);
         using var client = new TempFolder();
-        await MaterializeAsync(client.Path, ClientInstaller.BuildFreshPlan(offer, Installing(offer)), offer);
+        await InstallAsync(client.Path, offer, standIn.Http);
         client.Write("release/user/keep.cfg", "player file");
         // A materialize run interrupted while placing files blocks the uninstall.
         client.Write(".brararia-transaction.json", "{\"state\":\"Pending\"}");

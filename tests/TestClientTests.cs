@@ -13,9 +13,7 @@ public class TestClientTests(StandInFixture standIn)
         var offer = await ClientInstaller.PrepareAsync(standIn.Http, UpdateChannelTests.RootManifest, standIn.PublicKey,
             UpdateTrust.ClientId, new Version(1, 0), CancellationToken.None);
         var live = new TempFolder();
-        await ClientInstaller.MaterializeAsync(live.Path,
-            ClientInstaller.BuildFreshPlan(offer, ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256, DateTimeOffset.UtcNow, false)),
-            new RemoteContentSource(standIn.Http, offer.List.FilesBase), standIn.Http, new DownloadBandwidthLimiter(), null, CancellationToken.None);
+        await InstallTests.InstallAsync(live.Path, offer, standIn.Http);
         return (live, offer.Latest);
     }
 

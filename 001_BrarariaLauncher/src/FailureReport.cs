@@ -28,8 +28,8 @@ internal sealed record LauncherDiagnosticSnapshot(
     string LauncherVersion,
     string WindowsVersion,
     string Activity,
-    string ErrorCode,
-    string ClientVersion,
+    string? ErrorCode,
+    string? ClientVersion,
     bool ManifestVerified,
     bool GatewayEnabled,
     bool GameRunning);

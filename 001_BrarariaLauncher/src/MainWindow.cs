@@ -455,7 +455,7 @@ internal sealed class MainWindow : Window
         try { client = $"0x{InstalledLiveVersion():x8}"; }
         catch (Exception error) when (error is IOException or InvalidDataException) { client = null; }
         SupportDiagnostics.WritePackage(dialog.FileName, new LauncherDiagnosticSnapshot(DateTimeOffset.UtcNow, _version.ToString(),
-            Environment.OSVersion.Version.ToString(), _activity.ToString(), _lastCode!, client!, !ReferenceEquals(_manifest, UpdateTrust.Baseline),
+            Environment.OSVersion.Version.ToString(), _activity.ToString(), _lastCode, client, !ReferenceEquals(_manifest, UpdateTrust.Baseline),
             _manifest.AdmissionEnabled, GameLaunchService.CountRunningGameClients() != 0));
         UiText.SetText(_status, "Main.diagnosticsSaved", dialog.FileName);
         return Task.CompletedTask;

@@ -46,6 +46,10 @@ public sealed class PatchService
         ArgumentNullException.ThrowIfNull(source);
         if (RunningGameClients() != 0)
             throw new IOException("Close all running game clients before the game files change.");
+        // A new client is built only where its flow first marked the folder as being built.
+        if (plan.Mode == MaterializeMode.Fresh
+            && ClientMarker.TryRead(_root)?.State is not (ClientMarkerState.Installing or ClientMarkerState.Seeding))
+            throw new MaterializeFolderException("The folder is not marked for a new client.");
         string stage;
         try
         {
