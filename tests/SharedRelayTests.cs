@@ -59,6 +59,29 @@ public class SharedRelayTests(StandInFixture standIn)
     }
 
     [Fact]
+    public async Task TheBrokerRefusesALauncherItCannotIdentify()
+    {
+        // Off Windows the pipe peer cannot be identified, so the fixture broker hangs up before
+        // any command is read.
+        using var game = new TempFolder();
+        var host = game.Write("BrarariaLauncher.exe", "MZ host");
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var commands = new List<string>();
+        var broker = SharedGameRelayServer.RunDynamicFixtureAsync(host, game.Path, () => standIn.Http, (_, _) => { },
+            stop.Token, fixtureCommandReceived: commands.Add);
+        await using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", SharedRelayWindows.PipeName(game.Path),
+            System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous | System.IO.Pipes.PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(stop.Token);
+        using var gate = new SemaphoreSlim(1, 1);
+        try { await SharedRelayProtocol.WriteAsync(pipe, new SharedRelayMessage("probe", 1), gate, stop.Token); }
+        catch (IOException) { }
+        await Assert.ThrowsAnyAsync<Exception>(() => SharedRelayProtocol.ReadAsync(pipe, stop.Token));
+        Assert.Empty(commands);
+        stop.Cancel();
+        await broker;
+    }
+
+    [Fact]
     public async Task PipeFramesRoundTripAndRefuseABadPrefix()
     {
         var pipe = new Pipe();
