@@ -110,3 +110,17 @@ public class InstallFolderRulesTests
         Assert.Equal(InstallFolderContent.ResumableInstall, InstallFolderRules.Check(root["client"]).Content);
     }
 }
+
+public class LauncherDomainsTests
+{
+    [Fact]
+    public void LegacyAddressesMoveAndOnlyTheTestGatewayIsTheTestRealm()
+    {
+        Assert.Equal(ClientInstaller.LiveRootManifestUrl, LauncherDomains.MapLegacy("http://www.legacy.example/updates/thai/manifest.json"));
+        Assert.Equal("https://elsewhere.example/x", LauncherDomains.MapLegacy("https://elsewhere.example/x"));
+        Assert.Null(LauncherDomains.MapLegacy(null));
+        Assert.True(LauncherDomains.IsTestRealmGateway(new Uri("https://test-gateway.game-portal.example/")));
+        Assert.False(LauncherDomains.IsTestRealmGateway(new Uri("https://test-gateway.game-portal.example:8443/")));
+        Assert.False(LauncherDomains.IsTestRealmGateway(new Uri("https://game-portal.example/gateway/")));
+    }
+}
