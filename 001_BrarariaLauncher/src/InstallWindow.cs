@@ -570,13 +570,15 @@ internal sealed partial class InstallWindow : Window
         _operation?.Cancel();
     }
 
-    private void OpenLink(string url)
+    private void OpenLink(string url) => OpenLink(url, _services.Log);
+
+    internal static void OpenLink(string? url, Action<string> log)
     {
         // Only absolute https links are opened. A shell failure is logged and ignored.
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
         {
             try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
-            catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { _services.Log("LINK"); }
+            catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { log("LINK"); }
         }
     }
 

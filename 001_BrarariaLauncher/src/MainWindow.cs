@@ -506,15 +506,7 @@ internal sealed class MainWindow : Window
         UiText.BindDynamic(_detail, TextBlock.TextProperty, () => PatchProgressText.Describe(progress) ?? "");
     }
 
-    private void OpenExternal(string? url)
-    {
-        // Only absolute https links are opened, in the player's own browser.
-        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
-        {
-            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
-            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { InstallLog.Write("LINK"); }
-        }
-    }
+    private static void OpenExternal(string? url) => InstallWindow.OpenLink(url, InstallLog.Write);
 
     private Button Action(string key, LauncherActivity activity, Func<CancellationToken, Task> action, bool primary = false)
     {
