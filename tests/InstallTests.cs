@@ -6,8 +6,8 @@ namespace Brararia.Launcher.Tests;
 [Collection("stand-in")]
 public class InstallTests(StandInFixture standIn)
 {
-    private Task<InstallOffer> OfferAsync(HttpClient http) => ClientInstaller.PrepareAsync(http,
-        UpdateChannelTests.RootManifest, standIn.PublicKey, UpdateTrust.ClientId, new Version(1, 0), CancellationToken.None);
+    internal static Task<InstallOffer> OfferAsync(HttpClient http) => ClientInstaller.PrepareAsync(http,
+        UpdateChannelTests.RootManifest, UpdateTrust.PublicKey, UpdateTrust.ClientId, new Version(1, 0), CancellationToken.None);
 
     private static ClientMarker Installing(InstallOffer offer) =>
         ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256, DateTimeOffset.UtcNow, false);
@@ -97,6 +97,26 @@ public class InstallTests(StandInFixture standIn)
         using var other = new TempFolder();
         other.Write("notes.txt", "someone else's");
         Assert.Equal("not-ours", Assert.Throws<UninstallRefusedException>(() => UninstallPlan.Build(other.Path)).Reason);
+    }
+
+    [Fact]
+    public async Task APartialUninstallKeepsTheMarkerSoARetryFinishes()
+    {
+        var offer = await OfferAsync(standIn.Http);
+        using var client = new TempFolder();
+        await InstallAsync(client.Path, offer, standIn.Http);
+        var plan = UninstallPlan.Build(client.Path);
+        // A listed file that became a link after planning cannot be removed.
+        File.Delete(client["ge/common.ipf"]);
+        File.CreateSymbolicLink(client["ge/common.ipf"], client["release/data.txt"]);
+        Assert.Equal(["ge/common.ipf"], plan.Apply().Failed);
+        Assert.NotNull(ClientMarker.TryRead(client.Path));
+
+        File.Delete(client["ge/common.ipf"]);
+        client.Write("ge/common.ipf", "stand-in game archive");
+        var retry = UninstallPlan.Build(client.Path);
+        Assert.Empty(retry.Apply().Failed);
+        Assert.False(File.Exists(client["ge/common.ipf"]));
     }
 
     [Fact]

@@ -205,13 +205,14 @@ internal sealed class UninstallWindow : W.Window
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
                 { /* a leftover Apps entry does not stop the removal */ }
-            // The record, the lock and the folders go only when every file went, as Apply says.
+            // The marker, the record, the lock and the folders go only when every file went, as Apply says.
             var (_, failed) = plan.Apply();
             if (failed.Count != 0)
             {
                 W.MessageBox.Show(UiText.T("Uninstall.failed", failed.Count), UiText.T("Uninstall.title"));
                 return;
             }
+            File.Delete(SafePaths.Resolve(root, ClientMarker.FileName));
             new ClientRegistryStore(null).RemoveInstall(root);
         }
         // This runs after the using block has ended and the lease is released, because the lock

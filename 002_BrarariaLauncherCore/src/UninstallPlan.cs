@@ -155,12 +155,14 @@ public sealed record UninstallPlan(
         foreach (var relative in Delete)
         {
             // The install lock is skipped here and removed by RemoveLockAndEmptyFolders, so it
-            // stays in place until every listed file is handled.
+            // stays in place until every listed file is handled; the marker is skipped too, so a
+            // partial failure leaves a folder that a retry still plans.
             if (
                 relative.Equals(
                     ".brararia-install.lock",
                     StringComparison.OrdinalIgnoreCase
                 )
+                || relative.Equals(ClientMarker.FileName, StringComparison.OrdinalIgnoreCase)
             )
                 continue;
             try
