@@ -65,8 +65,7 @@ public class LaunchTests(StandInFixture standIn)
         var gateway = Gateway();
         var session = await gateway.SignInAsync(Request("tester", "brararia-tester"), CancellationToken.None);
         using var client = new TempFolder();
-        foreach (var file in standIn.Services.Data.Files("defaults"))
-            client.Write(file.Path, File.ReadAllText(file.FullPath));
+        await InstallTests.InstallAsync(client.Path, await InstallTests.OfferAsync(standIn.Http), standIn.Http);
         foreach (var part in new[] { "ge", "ge.dll", "ge.runtimeconfig.json" })
             File.Copy(Path.Combine(AppContext.BaseDirectory, part), client["release/" + part]);
         client.Write("release/client.xml", File.ReadAllText(client["release/client.xml"])
@@ -74,10 +73,11 @@ public class LaunchTests(StandInFixture standIn)
         // Linux names the game's process after its file, so the stand-in keeps the name ge here.
         var settings = new LauncherSettings { GameDirectory = client.Path, Executable = "release/ge", UseMiddleLogin = true };
         var launcher = new GameLaunchService(settings);
-        Assert.Contains(launcher.Validate(), line => line.Contains("BugTrap.dll"));
-        foreach (var library in new[] { "BugTrap.dll", "fmod.dll", "d3dx9_41.dll", "libcurl.dll", "SpeedTreeRT.dll", "MSVCP60.dll", "PathEngine.DLL" })
-            client.Write("release/" + library, "");
+        // The installed client carries every library the game needs; one moved aside is named.
         Assert.Empty(launcher.Validate());
+        File.Move(client["release/BugTrap.dll"], client["BugTrap.dll"]);
+        Assert.Equal(["A game library is missing: BugTrap.dll"], launcher.Validate());
+        File.Move(client["BugTrap.dll"], client["release/BugTrap.dll"]);
 
         await using var relay = new LocalGameRelay(gateway, session, TrustingSocket);
         relay.Start();

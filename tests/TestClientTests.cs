@@ -10,8 +10,7 @@ public class TestClientTests(StandInFixture standIn)
     /// <summary>A live client installed from the stand-in, and its signed manifest.</summary>
     private async Task<(TempFolder Live, LegacyManifest Manifest)> LiveClientAsync()
     {
-        var offer = await ClientInstaller.PrepareAsync(standIn.Http, UpdateChannelTests.RootManifest, standIn.PublicKey,
-            UpdateTrust.ClientId, new Version(1, 0), CancellationToken.None);
+        var offer = await InstallTests.OfferAsync(standIn.Http);
         var live = new TempFolder();
         await InstallTests.InstallAsync(live.Path, offer, standIn.Http);
         return (live, offer.Latest);
