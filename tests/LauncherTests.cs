@@ -41,6 +41,10 @@ public class UiTextTests
             Assert.Equal("Two game clients are already running",
                 UiText.FailureTitle(new LauncherFailure("GAME-LIMIT", "", "")));
             Assert.Equal("The game could not start", UiText.FailureTitle(new LauncherFailure("SOMETHING-NEW", "", "")));
+            // A repair or update that fails in the installer reads the install window's texts.
+            var offline = SupportDiagnostics.Describe(new ClientInstallException(InstallCodes.Offline, "down"), LauncherActivity.Update);
+            Assert.Equal(("The update service cannot be reached", "Check your internet connection, then try again."),
+                (UiText.FailureTitle(offline), UiText.FailureGuidance(offline)));
         }
         finally
         {
@@ -67,6 +71,9 @@ public class SupportDiagnosticsTests
         Assert.Equal("GAME-LIMIT", SupportDiagnostics.Describe(relay, LauncherActivity.Launch).Code);
         Assert.Equal("LAUNCHER-ERROR", SupportDiagnostics.Describe(relay, LauncherActivity.Other).Code);
         Assert.Equal("UPDATE-OTHER-LAUNCHER", SupportDiagnostics.Describe(new AnotherLauncherUpdateException(), LauncherActivity.Update).Code);
+        // The relay that carried a running game is lost.
+        Assert.Equal("GAME-RELAY", SupportDiagnostics.Describe(
+            new InvalidOperationException("The authorized game relay is unavailable."), LauncherActivity.Launch).Code);
         Assert.Equal("TEST-CLIENT-VERSION", SupportDiagnostics.Describe(new TestClientIncompatibleException("old"), LauncherActivity.Launch).Code);
     }
 

@@ -74,6 +74,29 @@ public class TestClientTests(StandInFixture standIn)
     }
 
     [Fact]
+    public async Task TheChosenGameLanguageIsAppliedToLiveAndRestoredBeforeASeed()
+    {
+        var (live, manifest) = await LiveClientAsync();
+        using var _ = live;
+        using var test = new TempFolder();
+        var context = Context(TestClientRoot.Create(live.Path, test["BrarariaTest"]), "");
+        // The main window's language choice, then the live PLAY's pack step.
+        Assert.True(GameLanguageStore.ForGame(live.Path).Save("ko"));
+        var languages = new LanguagePackService(live.Path, standIn.Http);
+        var catalog = await LanguagePackCatalog.FetchAsync(new SignedChannel(standIn.Http), manifest, standIn.PublicKey);
+        Assert.Equal(LanguageOutcome.Applied, await languages.EnsureAsync(catalog, manifest, languages.ChosenLanguage(), null));
+        var dirty = await Assert.ThrowsAsync<TestClientException>(() =>
+            TestClientFlow.EnsureCopiedAsync(context, manifest, manifest.LatestVersion, default));
+        Assert.Equal("TEST-CLIENT-LIVE-DIRTY", dirty.Code);
+
+        // BrarariaTest setup, rebuild and PLAY restore English in live first.
+        Assert.True(await languages.HasAppliedPackAsync());
+        Assert.True(await languages.RestoreEnglishAsync());
+        var copied = await TestClientFlow.EnsureCopiedAsync(context, manifest, manifest.LatestVersion, default);
+        Assert.Equal(ClientMarkerState.Seeding, copied.State);
+    }
+
+    [Fact]
     public async Task ForeignAndNestedFoldersAndARefusedTokenAreRefused()
     {
         var (live, manifest) = await LiveClientAsync();

@@ -57,7 +57,8 @@ public sealed class App : Application
                         or UninstallRefusedException or FormatException or OperationCanceledException)
                     {
                         InstallLog.Write("UNINSTALL-ERROR");
-                        MessageBox.Show(UiText.T("Uninstall.refused.busy"), UiText.T("Uninstall.title"));
+                        MessageBox.Show(UiText.T("Uninstall.refused." + (error is UninstallRefusedException refused ? refused.Reason : "busy")),
+                            UiText.T("Uninstall.title"));
                     }
                     break;
                 case "--apply-self-update" when args.Length >= 4:

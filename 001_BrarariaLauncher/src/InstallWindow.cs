@@ -469,8 +469,7 @@ internal sealed partial class InstallWindow : Window
     {
         var code = ClientInstaller.Classify(error) ?? "INSTALL-ERROR";
         _services.Log(code);
-        // Family prefix plus the instance's distinguishing tail, lower-cased.
-        var family = "Install.error." + code["INSTALL-".Length..].ToLowerInvariant();
+        var family = UiText.FailureFamily(code);
         // Retry is always offered. The download-page button appears only for these three codes.
         var retry = code is "INSTALL-LIST-MISSING" or "INSTALL-OUTDATED" or "INSTALL-OFFLINE";
         ShowMessage(family + ".title", family + ".help", retry: true, download: retry, code: code);

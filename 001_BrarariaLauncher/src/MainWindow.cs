@@ -49,8 +49,16 @@ internal sealed class MainWindow : Window
     private SharedGameRelayClient? _testRelay;
     private string? _testToken;
     private CancellationTokenSource? _operation;
+    // The activity and code of the last failure, and whether a signed manifest was fetched and
+    // verified: what the diagnostics export records.
     private LauncherActivity _activity = LauncherActivity.Startup;
     private string? _lastCode;
+    private bool _manifestVerified;
+    // The live relay and server list are shared by the live games this window started, until the
+    // last one exits.
+    private LocalGameRelay? _liveRelay;
+    private GameServerListLease? _liveLease;
+    private int _liveGames;
 
     internal MainWindow(string root)
     {
@@ -83,6 +91,8 @@ internal sealed class MainWindow : Window
         {
             UiText.SetLanguage(_language.SelectedValue as string ?? GameLanguages.English);
             _preferences.Save(_preferences.Load() with { LanguageCode = UiText.LanguageCode, LanguageChosen = true });
+            // The game's language follows, so the next PLAY applies its pack.
+            GameLanguageStore.ForGame(_settings.GameDirectory).Save(UiText.LanguageCode);
         };
         _account = new ComboBox { IsEditable = true, ItemsSource = _accounts.Load(), MinWidth = 160, Margin = new Thickness(0, 4, 0, 4) };
         _signIn = Action("Main.signIn", LauncherActivity.SignIn, SignInAsync, primary: true);
@@ -139,7 +149,7 @@ internal sealed class MainWindow : Window
         Closed += async (_, _) =>
         {
             _heartbeat.Stop();
-            if (_testRelay is not null) await _testRelay.DisposeAsync();
+            await CloseTestRelayAsync();
         };
         ShowSignedIn();
     }
@@ -160,8 +170,11 @@ internal sealed class MainWindow : Window
         await LoadNewsAsync();
     }
 
-    private async Task RefreshManifestAsync(CancellationToken token) =>
+    private async Task RefreshManifestAsync(CancellationToken token)
+    {
         _manifest = (await new SignedChannel(_http).FetchChainAsync(ManifestUri, UpdateTrust.PublicKey, _settings.UpdateClientId, token))[^1];
+        _manifestVerified = true;
+    }
 
     private async Task LoadNewsAsync()
     {
@@ -207,8 +220,7 @@ internal sealed class MainWindow : Window
 
     private async Task SignOutAsync(CancellationToken token)
     {
-        if (_testRelay is not null) await _testRelay.DisposeAsync();
-        _testRelay = null;
+        await CloseTestRelayAsync();
         var (gateway, session) = (_gateway, _session);
         SignedOut();
         if (gateway is not null && session is not null)
@@ -230,7 +242,10 @@ internal sealed class MainWindow : Window
         _signOut.IsEnabled = _session is not null;
     }
 
-    /// <summary>Keeps the session alive; a rejected one signs the player out and says why.</summary>
+    /// <summary>
+    /// Keeps the session alive; a rejected one signs the player out and says why. Any other
+    /// failure is shown and the player stays signed in.
+    /// </summary>
     private async Task HeartbeatAsync()
     {
         if (_gateway is not { } gateway || _session is not { } session) return;
@@ -242,6 +257,10 @@ internal sealed class MainWindow : Window
         {
             SignedOut();
             ShowFailure(error, LauncherActivity.SignIn);
+        }
+        catch (Exception error)
+        {
+            ShowFailure(error, LauncherActivity.Account);
         }
     }
 
@@ -291,10 +310,10 @@ internal sealed class MainWindow : Window
     /// </summary>
     private async Task<Process> StartLiveGameAsync(SignInResponse? session, CancellationToken token)
     {
-        if (_testRelay is not null)
+        if (_testRelay is { } testRelay)
         {
-            await _testRelay.DetachForRealmSwitchAsync(token);
             _testRelay = null;
+            await testRelay.DetachForRealmSwitchAsync(token);
         }
         var game = _settings.GameDirectory;
         await ClientRelocationService.EnsureLocalAsync(game, _settings.Executable, _manifest, token);
@@ -307,27 +326,54 @@ internal sealed class MainWindow : Window
         var launcher = new GameLaunchService(_settings);
         if (session is null)
             return launcher.Launch(windowed: false);
-        var relay = new LocalGameRelay(_gateway!, session);
-        relay.ConnectionFailed += () => Dispatcher.BeginInvoke(() => ShowFailure(new IOException("The game connection was lost."), LauncherActivity.Launch));
-        relay.Start();
-        var lease = GameServerListLease.Activate(game, session.Routes);
+        _liveGames++;
         try
         {
-            var process = launcher.Launch(false, MiddleLoginKeyEncoder.IsValidAccount(session.MemberId) ? session.MemberId : null, null);
-            // The relay and the server list stay the game's until it exits.
-            _ = process.WaitForExitAsync().ContinueWith(async _ =>
+            if (_liveRelay is null)
             {
-                lease.Dispose();
-                await relay.DisposeAsync();
-            }, TaskScheduler.Default);
+                _liveRelay = new LocalGameRelay(_gateway!, session);
+                _liveRelay.ConnectionFailed += ShowRelayLost;
+                _liveRelay.Start();
+                _liveLease = GameServerListLease.Activate(game, session.Routes);
+            }
+            var process = launcher.Launch(false, MiddleLoginKeyEncoder.IsValidAccount(session.MemberId) ? session.MemberId : null, null);
+            // The relay and the server list stay the games' until the last one exits.
+            _ = process.WaitForExitAsync().ContinueWith(_ => Dispatcher.InvokeAsync(ReleaseLiveGameAsync), TaskScheduler.Default);
             return process;
         }
         catch
         {
-            lease.Dispose();
-            await relay.DisposeAsync();
+            await ReleaseLiveGameAsync();
             throw;
         }
+    }
+
+    /// <summary>One live game fewer; the last one releases the relay and the server list.</summary>
+    private async Task ReleaseLiveGameAsync()
+    {
+        if (--_liveGames > 0 || _liveRelay is not { } relay) return;
+        _liveLease?.Dispose();
+        (_liveRelay, _liveLease) = (null, null);
+        await relay.DisposeAsync();
+    }
+
+    private void ShowRelayLost() => Dispatcher.BeginInvoke(() =>
+        ShowFailure(new InvalidOperationException("The authorized game relay is unavailable."), LauncherActivity.Launch));
+
+    private async Task CloseTestRelayAsync()
+    {
+        if (_testRelay is not null) await _testRelay.DisposeAsync();
+        _testRelay = null;
+    }
+
+    /// <summary>
+    /// BrarariaTest copies the live client's listed files, so a language pack applied to live goes
+    /// back to English first; the next live PLAY applies it again.
+    /// </summary>
+    private async Task RestoreLiveEnglishAsync(CancellationToken token)
+    {
+        var languages = new LanguagePackService(_settings.GameDirectory, _http, _limiter);
+        if (await languages.HasAppliedPackAsync(token)) await languages.RestoreEnglishAsync(token);
     }
 
     /// <summary>
@@ -336,6 +382,8 @@ internal sealed class MainWindow : Window
     /// </summary>
     private async Task<Process> StartTestGameAsync(SignInResponse session, TestClientRoot root, CancellationToken token)
     {
+        if (root.ReadMarker() is null)
+            throw new TestClientException(TestClientCodes.NotPrepared, "BrarariaTest is not set up.");
         var profile = await _gateway!.GetAvailableTestServerAsync(session, token);
         var pinText = await new SignedChannel(_http).FetchTextAsync(new Uri(profile.PatchManifestUrl), UpdateTrust.PublicKey, profile.UpdateClientId, token);
         var pin = LegacyManifest.Parse(pinText);
@@ -357,11 +405,15 @@ internal sealed class MainWindow : Window
         var snapshot = await TestClientFlow.FetchChannelAsync(context, TestChannelPolicy.ReadManifestUrl(pinText)
             ?? throw new TestClientException(TestClientCodes.Unavailable, "The BrarariaTest pin names no channel."), token);
         TestChannelPolicy.RequireIndependentClient(profile, pin, snapshot);
+        await RestoreLiveEnglishAsync(token);
         await TestClientFlow.PrepareForChannelAsync(context, snapshot, _manifest, InstalledLiveVersion(), token);
         var settings = root.Settings(_settings);
-        _testRelay ??= await SharedGameRelayClient.ConnectAsync(Environment.ProcessPath!, new SharedGameRelayRegistration(
+        // Each BrarariaTest start registers anew with this test session.
+        await CloseTestRelayAsync();
+        _testRelay = await SharedGameRelayClient.ConnectAsync(Environment.ProcessPath!, new SharedGameRelayRegistration(
             root.Root, settings.Executable, settings.Arguments, new Uri(profile.AuthGatewayBaseUrl), testSession,
             await TestClientFlow.ExecutableHashAsync(root, token), settings.UseMiddleLogin), token);
+        _testRelay.ConnectionFailed += ShowRelayLost;
         return await _testRelay.LaunchAsync(windowed: false, token);
     }
 
@@ -424,6 +476,7 @@ internal sealed class MainWindow : Window
         if (setup.ShowDialog() != true || setup.Chosen is not { } root) return;
         _store.RecordTestClient(_root, root.Root);
         TestClientService.MoveAsideLiveArchives(_root, live.List, setup.MoveAside);
+        await RestoreLiveEnglishAsync(token);
         await TestClientFlow.EnsureCopiedAsync(TestContext(root), _manifest, InstalledLiveVersion(), token);
         UiText.SetText(_status, "Main.testReady");
     }
@@ -436,6 +489,7 @@ internal sealed class MainWindow : Window
         switch (action)
         {
             case TestClientAction.Rebuild:
+                await RestoreLiveEnglishAsync(token);
                 await TestClientFlow.RebuildFromLiveAsync(TestContext(root), _manifest, InstalledLiveVersion(), token);
                 UiText.SetText(_status, "Main.testReady");
                 break;
@@ -455,7 +509,7 @@ internal sealed class MainWindow : Window
         try { client = $"0x{InstalledLiveVersion():x8}"; }
         catch (Exception error) when (error is IOException or InvalidDataException) { client = null; }
         SupportDiagnostics.WritePackage(dialog.FileName, new LauncherDiagnosticSnapshot(DateTimeOffset.UtcNow, _version.ToString(),
-            Environment.OSVersion.Version.ToString(), _activity.ToString(), _lastCode, client, !ReferenceEquals(_manifest, UpdateTrust.Baseline),
+            Environment.OSVersion.Version.ToString(), _activity.ToString(), _lastCode, client, _manifestVerified,
             _manifest.AdmissionEnabled, GameLaunchService.CountRunningGameClients() != 0));
         UiText.SetText(_status, "Main.diagnosticsSaved", dialog.FileName);
         return Task.CompletedTask;
@@ -465,14 +519,12 @@ internal sealed class MainWindow : Window
     private async Task RunAsync(LauncherActivity activity, Func<CancellationToken, Task> action)
     {
         if (_operation is not null) return;
-        _activity = activity;
         _operation = new CancellationTokenSource();
         foreach (var button in _actions) button.IsEnabled = false;
         _errorTitle.Text = _errorHelp.Text = _detail.Text = "";
         try
         {
             await action(_operation.Token);
-            _lastCode = null;
         }
         catch (OperationCanceledException) when (_operation.IsCancellationRequested)
         {
@@ -494,7 +546,7 @@ internal sealed class MainWindow : Window
     private void ShowFailure(Exception error, LauncherActivity activity)
     {
         var failure = SupportDiagnostics.Describe(error, activity);
-        _lastCode = failure.Code;
+        (_activity, _lastCode) = (activity, failure.Code);
         UiText.BindDynamic(_errorTitle, TextBlock.TextProperty, () => UiText.FailureTitle(failure) + " · " + failure.Code);
         UiText.BindDynamic(_errorHelp, TextBlock.TextProperty, () => UiText.FailureGuidance(failure));
     }

@@ -39,10 +39,18 @@ internal static class UiText
         LauncherTextCatalog.Get(LanguageCode, key, arguments);
 
     public static string FailureTitle(LauncherFailure failure) =>
-        T("Error." + FailureCategory(failure.Code) + ".title");
+        T(FailureFamily(failure.Code) + ".title");
 
     public static string FailureGuidance(LauncherFailure failure) =>
-        T("Error." + FailureCategory(failure.Code) + ".help");
+        T(FailureFamily(failure.Code) + ".help");
+
+    /// <summary>
+    /// An installer code reads the install window's texts: its family prefix plus the code's
+    /// distinguishing tail, lower-cased. Every other code reads its category's.
+    /// </summary>
+    internal static string FailureFamily(string code) => code.StartsWith("INSTALL-", StringComparison.Ordinal)
+        ? "Install.error." + code["INSTALL-".Length..].ToLowerInvariant()
+        : "Error." + FailureCategory(code);
 
     /// <summary>
     /// Several codes can share one category and so one title and help text. Any code not listed
