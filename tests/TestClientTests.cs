@@ -58,6 +58,12 @@ public class TestClientTests(StandInFixture standIn)
         var liveFiles = Directory.GetFiles(live.Path, "*", SearchOption.AllDirectories).ToDictionary(path => path, File.ReadAllText);
         var snapshot = await TestClientFlow.FetchChannelAsync(context, TestChannelPolicy.ReadManifestUrl(pinText)!, default);
         TestChannelPolicy.RequireIndependentClient(profile, LegacyManifest.Parse(pinText), snapshot);
+        // A copy whose live base moved is not rebuilt under a running BrarariaTest.
+        ClientMarker.WriteUnsealed(root.Root, copied with { BaseLiveVersion = copied.BaseLiveVersion - 1, ListVersion = copied.ListVersion - 1 });
+        var open = await Assert.ThrowsAsync<TestClientException>(() => TestClientFlow.PrepareForChannelAsync(
+            context with { TestInUseAsync = _ => Task.FromResult(true) }, snapshot, manifest, manifest.LatestVersion, default));
+        Assert.Equal(TestClientCodes.GameOpen, open.Code);
+        ClientMarker.WriteUnsealed(root.Root, copied);
         Assert.Equal(TestPreparation.Sealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));
         Assert.Equal(ClientMarkerState.Sealed, root.ReadMarker()!.State);
         Assert.Equal(TestPreparation.AlreadySealed, await TestClientFlow.PrepareForChannelAsync(context, snapshot, manifest, manifest.LatestVersion, default));

@@ -190,7 +190,8 @@ internal sealed partial class InstallWindow : Window
         SafePaths.EnsureSafeFileSystemPath(exe);
         // The exe's hash is taken before the instance is released, so the launcher is started with
         // the file as it is now.
-        var hash = await ClientInstaller.HashAsync(exe);
+        using var operation = NewOperation();
+        var hash = await ClientInstaller.HashAsync(exe, operation.Token);
         _services.ReleaseInstance();
         _services.StartLauncher(folder, hash, Array.Empty<string>());
         ShutDownAfterHandover();

@@ -225,7 +225,7 @@ public sealed record ClientMarker
                 switch (property.Name)
                 {
                     case "schema":
-                        if (!value.TryGetInt32(out var parsedSchema)) throw Invalid(property.Name);
+                        if (value.ValueKind is not JsonValueKind.Number || !value.TryGetInt32(out var parsedSchema)) throw Invalid(property.Name);
                         schema = parsedSchema;
                         break;
                     case "kind": kind = String(value, property.Name); break;

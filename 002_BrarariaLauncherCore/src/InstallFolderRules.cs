@@ -98,7 +98,9 @@ public static class InstallFolderRules
 
         // Classified only after every refusal, so a refused path is always reported as Foreign
         // without being read.
-        var content = Classify(full);
+        InstallFolderContent content;
+        try { content = Classify(full); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return Refused(full, RefuseLink); } // unreadable proves nothing
         // a sub-folder to suggest when the chosen folder holds something foreign
         string? showSubFolder = null;
         if (content == InstallFolderContent.Foreign)

@@ -134,7 +134,7 @@ public sealed class LocalGameRelay : IAsyncDisposable
                     await Task.WhenAll(outbound, inbound);
                 }
                 catch (Exception ex) when (ex is OperationCanceledException or IOException or WebSocketException
-                    or ObjectDisposedException or InvalidDataException) { }
+                    or ObjectDisposedException) { }
             }
             catch (Exception ex) when (ex is OperationCanceledException or IOException or WebSocketException
                 or SocketException or InvalidOperationException or HttpRequestException or System.Text.Json.JsonException

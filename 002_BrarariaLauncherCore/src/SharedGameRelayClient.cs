@@ -345,7 +345,10 @@ public sealed class SharedGameRelayClient : IAsyncDisposable
         try
         {
             await SharedRelayProtocol.WriteAsync(_pipe, request with { RequestId = id }, _writes, token);
-            var reply = await completion.Task.WaitAsync(token);
+            // A reader that already ended completes no new waiter, so its end fails the request too.
+            if (await Task.WhenAny(completion.Task, _reader).WaitAsync(token) != completion.Task)
+                throw new IOException("The authorized game relay is no longer available.");
+            var reply = await completion.Task;
             if (reply.Command == "error")
             {
                 // Only launch and realm-switch errors carry a failure reason the caller acts on;

@@ -214,17 +214,19 @@ public static class TestClientFlow
         {
             // The folder's own first committed object is the unsealed marker.
             Directory.CreateDirectory(root.Root);
-            // The free-space check is made 1 GiB below the plan's first figure and floored at
-            // zero. A 5 GiB need checks for 4 GiB free, and anything under 1 GiB checks for none.
-            StorageCapacity.EnsureFree(root.Root, Math.Max(0, space.Item1 - 1024L * 1024 * 1024), "BrarariaTest copy");
+            // The free-space check asks for the plan's whole required figure, so a seed that
+            // cannot fit is refused before anything is copied.
+            StorageCapacity.EnsureFree(root.Root, space.Item1, "BrarariaTest copy");
             marker = TestClientService.SeedingMarker(root, DateTimeOffset.UtcNow);
             // The unsealed marker is written before any copied file, so a crash after this point
             // is seen as an interrupted seed and resumed rather than taken for a foreign folder.
             ClientMarker.WriteUnsealed(root.Root, marker);
         }
 
-        // A marker that is already copied but on another base is rebuilt. Otherwise the seed plan
-        // resumes from whatever the marker records.
+        // A marker that is already copied but on another base is rebuilt, never under a running
+        // BrarariaTest. Otherwise the seed plan resumes from whatever the marker records.
+        if (TestClientService.IsCopied(marker) && await context.TestInUseAsync(token))
+            throw new TestClientException(TestClientCodes.GameOpen, "BrarariaTest is running.");
         var plan = TestClientService.IsCopied(marker)
             ? TestClientService.BuildRebuildPlan(root, live, marker)
             : TestClientService.BuildSeedPlan(root, live, defaults, marker!);
@@ -338,6 +340,8 @@ public static class TestClientFlow
         bool rebuilt = false;
         if (marker.BaseLiveVersion != liveInstalled)
         {
+            if (await context.TestInUseAsync(token))
+                throw new TestClientException(TestClientCodes.GameOpen, "BrarariaTest is running.");
             await TestClientService.RunAsync(root, TestClientService.BuildRebuildPlan(root, live, marker),
                 TestClientService.Source(root, context.PublicHttp, null, context.Limiter),
                 context.PublicHttp, context.Limiter, context.Progress, token);
