@@ -128,9 +128,9 @@ public static class InstallFolderRules
         }
         catch (InvalidDataException) { return InstallFolderContent.Foreign; } // our-named but untrustworthy: the naming chooser says so
 
-        var patcherPresent = File.Exists(Path.Combine(folder, "release", "ge.exe"));
+        var gamePresent = File.Exists(Path.Combine(folder, "release", "ge.exe"));
         var defaultsPresent = File.Exists(Path.Combine(folder, "LauncherVersion.ini"));
-        if (patcherPresent && defaultsPresent)
+        if (gamePresent && defaultsPresent)
         {
             // both have to be trusted, not merely present: "ge.exe plus a defaults document"
             // with a garbage LauncherVersion is a broken client
@@ -143,9 +143,9 @@ public static class InstallFolderRules
             }
             catch (Exception ex) when (ex is InvalidDataException or IOException) { return InstallFolderContent.BrokenClient; }
         }
-        // The patcher alone, without a trusted defaults document, is a broken client rather than
+        // The game alone, without a trusted defaults document, is a broken client rather than
         // foreign content.
-        return patcherPresent ? InstallFolderContent.BrokenClient : InstallFolderContent.Foreign;
+        return gamePresent ? InstallFolderContent.BrokenClient : InstallFolderContent.Foreign;
     }
 
     /// <summary>The space a client install needs, in one place so there is one answer wherever a client gets written.</summary>

@@ -310,7 +310,7 @@ public sealed partial class GameLaunchService
     };
     /// Both clients of either build, for the two-client limit.
     internal static readonly string[] GameProcessNames = { "ge", "ge64" };
-    LauncherSettings _stable;
+    LauncherSettings _settings;
 
     /// A process object does not own a Windows process-start lease. Use a fresh
     /// process name snapshot before authentication instead of long-lived handles.
@@ -336,13 +336,13 @@ public sealed partial class GameLaunchService
             }
         return running;
     }
-    public GameLaunchService(LauncherSettings settings) => _stable = settings;
+    public GameLaunchService(LauncherSettings settings) => _settings = settings;
     public ProcessStartInfo BuildStartInfo(bool windowed) =>
         BuildStartInfo(windowed, null, null);
     internal ProcessStartInfo BuildStartInfo(bool windowed, string? authorizedAccount,
                                              string? nativeTicket = null)
     {
-        var fileName = ResolveExecutable(_stable.Executable);
+        var fileName = ResolveExecutable(_settings.Executable);
         var startInfo = new ProcessStartInfo
         {
             FileName = fileName,
@@ -351,12 +351,12 @@ public sealed partial class GameLaunchService
         };
         // ArgumentList preserves normal Windows quoting for arguments with spaces/quotes while
         // never routing account, token, or files through cmd.exe or PowerShell.
-        foreach (var configured in _stable.Arguments)
+        foreach (var configured in _settings.Arguments)
             startInfo.ArgumentList.Add(configured.Replace("{windowmode}", windowed ? "1" : "0",
                 StringComparison.Ordinal));
         // Middle-login arguments are added only when the settings enable them and an account was
         // authorized. Otherwise the configured arguments are used alone.
-        if (_stable.UseMiddleLogin && authorizedAccount != null)
+        if (_settings.UseMiddleLogin && authorizedAccount != null)
         {
             startInfo.ArgumentList.Add("-UseMiddle");
             startInfo.ArgumentList.Add("-KEY");
@@ -417,7 +417,7 @@ public sealed partial class GameLaunchService
     /// it degrades to an error instead of launching something else.
     public Process OpenSettings()
     {
-        var executable = ResolveExecutable(_stable.SettingsExecutable);
+        var executable = ResolveExecutable(_settings.SettingsExecutable);
         if (!File.Exists(executable))
             throw new FileNotFoundException("The game's settings tool was not found.", executable);
         var startInfo = new ProcessStartInfo
@@ -431,7 +431,7 @@ public sealed partial class GameLaunchService
     }
     public bool IsGameRunning()
     {
-        var executable = ResolveExecutable(_stable.Executable);
+        var executable = ResolveExecutable(_settings.Executable);
         foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable)))
             using (process)
             {
@@ -449,15 +449,15 @@ public sealed partial class GameLaunchService
             }
         return false;
     }
-    string ResolveExecutable(string relative) => SafePaths.Resolve(_stable.GameDirectory, relative);
+    string ResolveExecutable(string relative) => SafePaths.Resolve(_settings.GameDirectory, relative);
 
     /// One line per file the game needs that is missing: the executable and the native
     /// libraries beside it (the 64-bit set for ge64).
     public IReadOnlyList<string> Validate()
     {
-        var executable = ResolveExecutable(_stable.Executable);
+        var executable = ResolveExecutable(_settings.Executable);
         if (!File.Exists(executable))
-            return [$"The game executable is missing: {_stable.Executable}"];
+            return [$"The game executable is missing: {_settings.Executable}"];
         var folder = Path.GetDirectoryName(executable)!;
         var dependencies = Path.GetFileNameWithoutExtension(executable)
             .Equals("ge64", StringComparison.OrdinalIgnoreCase) ? NativeDependencies64 : NativeDependencies;

@@ -439,7 +439,7 @@ public static class TestClientService
         // launchers each holding one lock.
         using var liveLease = await GetLeaseAsync(
             root.LiveRoot, timeout.Token, token, "Another launcher is changing the Brararia files.");
-        using var customLease = await GetLeaseAsync(
+        using var testLease = await GetLeaseAsync(
             root.Root, timeout.Token, token, "Another launcher is changing the BrarariaTest files.");
         // Checked under the live lease, so no update can start between this check and the copy.
         if (PatchService.HasIncompleteTransactions(root.LiveRoot))
