@@ -155,11 +155,11 @@ public sealed class AuthAdmissionClient
         if (response.StatusCode != HttpStatusCode.OK) return null;
         // A declared length over 16 KiB is refused early; the read loop enforces the same cap when
         // no length is sent.
-        if (response.Content.Headers.ContentLength is > 16 * 1024) throw new InvalidDataException("Account standing response is too large.");
+        if (response.Content.Headers.ContentLength is > StandingResponseLimit) throw new InvalidDataException("Account standing response is too large.");
         using Stream body = await response.Content.ReadAsStreamAsync(token); using MemoryStream data = new();
         byte[] buffer = new byte[4096]; int read;
         // The cap is checked before each write, so at most 16 KiB is ever buffered.
-        while ((read = await body.ReadAsync(buffer, token)) > 0) { if (data.Length + read > 16 * 1024) throw new InvalidDataException("Account standing response is too large."); data.Write(buffer, 0, read); }
+        while ((read = await body.ReadAsync(buffer, token)) > 0) { if (data.Length + read > StandingResponseLimit) throw new InvalidDataException("Account standing response is too large."); data.Write(buffer, 0, read); }
         AccountStandingResponse standing = System.Text.Json.JsonSerializer.Deserialize<AccountStandingResponse>(data.ToArray(), new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web)) ?? throw new InvalidDataException("Account standing response is empty.");
         return AccountStandingPolicy.Normalize(standing);
     }

@@ -81,7 +81,7 @@ public sealed class GatedChannelHandler : DelegatingHandler
             || bearer.Any(static c => !char.IsAsciiLetterOrDigit(c) && c != '-' && c != '_'))
         {
             throw new TestClientException(
-                "TEST-CLIENT-CHANNEL-DENIED", "No BrarariaTest session is active for the test channel.");
+                TestClientCodes.ChannelDenied, "No BrarariaTest session is active for the test channel.");
         }
 
         // The slot is taken before the Authorization header is attached, so every sent request
@@ -149,15 +149,15 @@ public sealed class GatedChannelHandler : DelegatingHandler
         TestClientException => error,
         HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden } =>
             new TestClientException(
-                "TEST-CLIENT-CHANNEL-DENIED", "The BrarariaTest channel refused this session.", error),
+                TestClientCodes.ChannelDenied, "The BrarariaTest channel refused this session.", error),
         HttpRequestException { StatusCode: HttpStatusCode.NotFound } =>
             new TestClientException(
-                "TEST-CLIENT-UNAVAILABLE", "Nothing is published on the BrarariaTest channel.", error),
+                TestClientCodes.Unavailable, "Nothing is published on the BrarariaTest channel.", error),
         HttpRequestException { StatusCode: HttpStatusCode.TooManyRequests
             or HttpStatusCode.InternalServerError or HttpStatusCode.BadGateway
             or HttpStatusCode.ServiceUnavailable or HttpStatusCode.GatewayTimeout } =>
             new TestClientException(
-                "TEST-CLIENT-CHANNEL-DOWN", "The BrarariaTest channel is unavailable.", error),
+                TestClientCodes.ChannelDown, "The BrarariaTest channel is unavailable.", error),
         _ => error
     };
 

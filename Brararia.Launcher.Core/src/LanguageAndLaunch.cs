@@ -23,7 +23,7 @@ public sealed partial class LanguagePackService
         _http = http ?? throw new ArgumentNullException(nameof(http));
         _limiter = limiter;
     }
-    string Archive => SafePaths.Resolve(_root, "ge/dictionary.ipf");
+    string Archive => SafePaths.Resolve(_root, LanguagePackCatalog.ArchivePath);
     string Folder => SafePaths.Resolve(_root, StateFolder);
     string StatePath => Path.Combine(Folder, "state.json");
     string EnglishCache(string sha) => Path.Combine(Folder, "en", sha + ".ipf");
@@ -35,14 +35,14 @@ public sealed partial class LanguagePackService
         var store = GameLanguageStore.ForGame(_root);
         if (store.Exists) return store.Load();
         var migrated = ReadState()?.Language;
-        if (migrated is not null and not "en" && GameLanguages.IsKnown(migrated))
+        if (migrated is not null and not GameLanguages.English && GameLanguages.IsKnown(migrated))
         {
             // Move the preference only after the game accepted it, so a failed
             // game write cannot leave a choice present in only one language file.
             store.Save(migrated);
             return migrated;
         }
-        return "en";
+        return GameLanguages.English;
     }
     /// True while the verified English archive is being replaced by a language pack.
     public async Task<bool> HasAppliedPackAsync(
@@ -81,16 +81,16 @@ public sealed partial class LanguagePackService
         // A null catalog is allowed and only ever leads to the English path, because a pack is
         // looked up only when a catalog exists.
         ArgumentNullException.ThrowIfNull(manifest);
-        if (!GameLanguages.IsKnown(language)) language = "en";
+        if (!GameLanguages.IsKnown(language)) language = GameLanguages.English;
         if (catalog != null)
             LanguagePackCatalog.RequireAgreement(catalog, manifest);
         LanguageArchive? pack = null;
-        if (language != "en" && catalog != null)
+        if (language != GameLanguages.English && catalog != null)
             catalog.Packs.TryGetValue(language, out pack);
         if (pack is null)
         {
             await RestoreOrFetchEnglishAsync(catalog, manifest, token).ConfigureAwait(false);
-            return language == "en" ? LanguageOutcome.AlreadyApplied : LanguageOutcome.PackUnavailable;
+            return language == GameLanguages.English ? LanguageOutcome.AlreadyApplied : LanguageOutcome.PackUnavailable;
         }
 
         // The archive may already hold this pack, for example after a state-file loss. The state

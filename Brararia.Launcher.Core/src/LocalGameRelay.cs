@@ -149,7 +149,7 @@ public sealed class LocalGameRelay : IAsyncDisposable
     private static async Task CopyToWebSocketAsync(NetworkStream stream, ClientWebSocket socket,
         CancellationToken token)
     {
-        byte[] buffer = new byte[64 * 1024];
+        byte[] buffer = new byte[MaximumTunnelMessageBytes];
         int count;
         while ((count = await stream.ReadAsync(buffer, token)) != 0)
             await socket.SendAsync(buffer.AsMemory(0, count), WebSocketMessageType.Binary, true, token);

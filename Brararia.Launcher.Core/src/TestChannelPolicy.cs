@@ -198,7 +198,7 @@ namespace Brararia.Launcher.Core
                     StringComparison.Ordinal))
             {
                 throw new TestClientException(
-                    "TEST-CLIENT-REBUILDING",
+                    TestClientCodes.Rebuilding,
                     $"The BrarariaTest generation is built on 0x{snapshot.Base.LiveVersion:x8}; " +
                     $"this PC has Brararia 0x{liveInstalled:x8}.",
                     null);

@@ -216,7 +216,7 @@ public static class TestClientFlow
             Directory.CreateDirectory(root.Root);
             // The free-space check asks for the plan's whole required figure, so a seed that
             // cannot fit is refused before anything is copied.
-            StorageCapacity.EnsureFree(root.Root, space.Item1, "BrarariaTest copy");
+            StorageCapacity.EnsureFree(root.Root, space.RequiredStagingBytes, "BrarariaTest copy");
             marker = TestClientService.SeedingMarker(root, DateTimeOffset.UtcNow);
             // The unsealed marker is written before any copied file, so a crash after this point
             // is seen as an interrupted seed and resumed rather than taken for a foreign folder.

@@ -160,7 +160,7 @@ public sealed class TestClientRoot
     {
         if (File.Exists(Path.Combine(Root, LegacyMarker)))
         {
-            throw new TestClientException("TEST-CLIENT-FOREIGN-FOLDER",
+            throw new TestClientException(TestClientCodes.ForeignFolder,
                 "The folder holds a BrarariaTest client of an older launcher.");
         }
 
@@ -169,7 +169,7 @@ public sealed class TestClientRoot
         var marker = ClientMarker.TryRead(Root);
         if (marker != null && !OwnedBy(marker))
         {
-            throw new TestClientException("TEST-CLIENT-FOREIGN-FOLDER", "The folder holds another client.");
+            throw new TestClientException(TestClientCodes.ForeignFolder, "The folder holds another client.");
         }
 
         return marker;
@@ -196,5 +196,5 @@ public sealed class TestClientRoot
     };
 
     private static TestClientException Folder(string message, Exception? inner = null) =>
-        new("TEST-CLIENT-FOLDER", message, inner);
+        new(TestClientCodes.Folder, message, inner);
 }

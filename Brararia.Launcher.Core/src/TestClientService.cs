@@ -47,7 +47,7 @@ public static class TestClientService
         ArgumentNullException.ThrowIfNull(channel);
         string listJson = await channel.FetchSignedPayloadAsync(
             ClientFileBaseline.LocationFor(liveManifest), livePublicKey, token);
-        ClientFileBaseline list = ClientFileBaseline.Parse(listJson, "brararia-thai-files");
+        ClientFileBaseline list = ClientFileBaseline.Parse(listJson, ClientFileBaseline.ClientId);
         ClientFileBaseline.RequireAgreement(list, liveManifest);
         byte[] bytes = Encoding.UTF8.GetBytes(listJson);
         // The hash is taken over the exact UTF-8 text that was fetched and parsed, so the same
@@ -153,7 +153,7 @@ public static class TestClientService
         if (PatchService.RunningGameClients() != 0)
         {
             throw new TestClientException(
-                "TEST-CLIENT-GAME-OPEN", "Close all game clients before moving files.");
+                TestClientCodes.GameOpen, "Close all game clients before moving files.");
         }
         string removedFolder = SafePaths.Resolve(liveRoot, "_brararia_removed");
         List<string> moved = [];
@@ -303,7 +303,7 @@ public static class TestClientService
         if (!IsCopied(copied) || copied.BaseLiveVersion != snapshot.Base.LiveVersion)
         {
             throw new TestClientException(
-                "TEST-CLIENT-REBUILDING", "The BrarariaTest copy is not of the generation's live version.");
+                TestClientCodes.Rebuilding, "The BrarariaTest copy is not of the generation's live version.");
         }
         return new MaterializePlan(
             MaterializeMode.Existing,
@@ -326,7 +326,7 @@ public static class TestClientService
         if (snapshot.Base.LiveVersion != live.List.Version)
         {
             throw new TestClientException(
-                "TEST-CLIENT-REBUILDING", "The BrarariaTest generation is built on another Brararia version.");
+                TestClientCodes.Rebuilding, "The BrarariaTest generation is built on another Brararia version.");
         }
         return new MaterializePlan(
             MaterializeMode.Existing,
@@ -428,7 +428,7 @@ public static class TestClientService
         if (PatchService.RunningGameClients() != 0)
         {
             throw new TestClientException(
-                "TEST-CLIENT-GAME-OPEN", "Close all game clients before BrarariaTest files change.");
+                TestClientCodes.GameOpen, "Close all game clients before BrarariaTest files change.");
         }
         Directory.CreateDirectory(root.Root);
         using CancellationTokenSource timeout =
@@ -445,7 +445,7 @@ public static class TestClientService
         if (PatchService.HasIncompleteTransactions(root.LiveRoot))
         {
             throw new TestClientException(
-                "TEST-CLIENT-LIVE-DIRTY", "An interrupted Brararia update must finish first.");
+                TestClientCodes.LiveDirty, "An interrupted Brararia update must finish first.");
         }
         try
         {
@@ -467,7 +467,7 @@ public static class TestClientService
         }
         catch (OperationCanceledException) when (!callerToken.IsCancellationRequested)
         {
-            throw new TestClientException("TEST-CLIENT-BUSY", busyMessage);
+            throw new TestClientException(TestClientCodes.Busy, busyMessage);
         }
     }
 
@@ -486,18 +486,18 @@ public static class TestClientService
         return error switch
         {
             TestClientException typed => typed.Code,
-            LocalSourceDirtyException => "TEST-CLIENT-LIVE-DIRTY",
-            MaterializeFolderException or UnauthorizedAccessException => "TEST-CLIENT-FOLDER",
-            MaterializeVerifyException or InvalidDataException => "TEST-CLIENT-SEED",
-            HttpRequestException { StatusCode: HttpStatusCode.NotFound } => "TEST-CLIENT-UNAVAILABLE",
-            HttpRequestException or TaskCanceledException or TimeoutException => "TEST-CLIENT-CHANNEL-DOWN",
+            LocalSourceDirtyException => TestClientCodes.LiveDirty,
+            MaterializeFolderException or UnauthorizedAccessException => TestClientCodes.Folder,
+            MaterializeVerifyException or InvalidDataException => TestClientCodes.Seed,
+            HttpRequestException { StatusCode: HttpStatusCode.NotFound } => TestClientCodes.Unavailable,
+            HttpRequestException or TaskCanceledException or TimeoutException => TestClientCodes.ChannelDown,
             IOException when win32 is 39 or 112
                 || error.Message.StartsWith("Not enough free disk space", StringComparison.Ordinal)
-                => "TEST-CLIENT-SPACE",
+                => TestClientCodes.Space,
             IOException when error.Message.StartsWith("Close all", StringComparison.Ordinal)
-                => "TEST-CLIENT-GAME-OPEN",
-            IOException when win32 is 32 or 33 => "TEST-CLIENT-BUSY",
-            _ => "TEST-CLIENT-ERROR",
+                => TestClientCodes.GameOpen,
+            IOException when win32 is 32 or 33 => TestClientCodes.Busy,
+            _ => TestClientCodes.Error,
         };
     }
 
@@ -516,7 +516,7 @@ public static class TestClientService
         if (root.Inspect() == TestFolderState.Foreign)
         {
             throw new TestClientException(
-                "TEST-CLIENT-FOREIGN-FOLDER", "The folder is not a BrarariaTest client of this Brararia folder.");
+                TestClientCodes.ForeignFolder, "The folder is not a BrarariaTest client of this Brararia folder.");
         }
         if (!Directory.Exists(root.Root))
         {
@@ -526,7 +526,7 @@ public static class TestClientService
         int removed = 0;
         using (GameInstallationLease.TryAcquire(root.Root)
                    ?? throw new TestClientException(
-                       "TEST-CLIENT-BUSY", "Another launcher is using the BrarariaTest folder."))
+                       TestClientCodes.Busy, "Another launcher is using the BrarariaTest folder."))
         {
             if (PatchService.RunningGameClients() != 0)
             {
@@ -535,7 +535,7 @@ public static class TestClientService
                 if (inspector.IsGameRunning())
                 {
                     throw new TestClientException(
-                        "TEST-CLIENT-GAME-OPEN", "BrarariaTest is running.");
+                        TestClientCodes.GameOpen, "BrarariaTest is running.");
                 }
             }
             string[] entries = Directory.EnumerateFileSystemEntries(
@@ -547,11 +547,11 @@ public static class TestClientService
                 if ((File.GetAttributes(entry) & FileAttributes.ReparsePoint) != 0)
                 {
                     throw new TestClientException(
-                        "TEST-CLIENT-FOLDER", "The BrarariaTest folder contains a filesystem link; remove it by hand.");
+                        TestClientCodes.Folder, "The BrarariaTest folder contains a filesystem link; remove it by hand.");
                 }
             }
             string lockFile = Path.Combine(root.Root, ".brararia-install.lock");
-            string marker = Path.Combine(root.Root, ".brararia-client.json");
+            string marker = Path.Combine(root.Root, ClientMarker.FileName);
             foreach (string path in entries.Where(File.Exists)
                          .Where(path =>
                              !path.Equals(lockFile, StringComparison.OrdinalIgnoreCase)
@@ -654,7 +654,7 @@ public static class TestClientService
         if (!root.OwnedBy(marker) || (state is not null && marker.State != state))
         {
             throw new TestClientException(
-                "TEST-CLIENT-FOREIGN-FOLDER", "The BrarariaTest marker does not belong to this folder pair.");
+                TestClientCodes.ForeignFolder, "The BrarariaTest marker does not belong to this folder pair.");
         }
     }
 }

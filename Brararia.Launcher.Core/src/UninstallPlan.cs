@@ -67,21 +67,21 @@ public sealed record UninstallPlan(
         {
             marker =
                 ClientMarker.TryRead(root)
-                ?? throw new UninstallRefusedException("not-ours");
+                ?? throw new UninstallRefusedException(UninstallRefusals.NotOurs);
         }
         catch (InvalidDataException)
         {
-            throw new UninstallRefusedException("not-ours");
+            throw new UninstallRefusedException(UninstallRefusals.NotOurs);
         }
         if (marker.Kind != ClientKind.Live)
-            throw new UninstallRefusedException("not-ours");
+            throw new UninstallRefusedException(UninstallRefusals.NotOurs);
         // An incomplete directory-swap repair needs the launcher to recover
         // the real client; removing it first would strand the backup. A
         // journal is only incomplete while its manifest stays Pending or
         // Interrupted: a Committed record that survived a failed cleanup
         // would otherwise block every future uninstall forever.
         if (PatchService.HasIncompleteTransactions(root))
-            throw new UninstallRefusedException("transaction");
+            throw new UninstallRefusedException(UninstallRefusals.Transaction);
         // Every enumerated file lands in exactly one list, so Keep shows what will survive and
         // Delete never needs a second check.
         var delete = new List<string>();
