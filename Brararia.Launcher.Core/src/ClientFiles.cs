@@ -6,7 +6,7 @@ namespace Brararia.Launcher.Core;
 /// <param name="File">The tracked file (path, expected length, hash, update policy).</param>
 /// <param name="Missing">The file is gone (as opposed to present but wrong).</param>
 /// <remarks>
-/// File presence is the single source of truth here (EX-0839). The client runs unsigned, so a
+/// File presence is the single source of truth here. The client runs unsigned, so a
 /// forged version number can only ever do self-harm; judging the client by what is actually on
 /// disk is what makes the check tamper-proof. Note that these hashes are the client's INTEGRITY
 /// contract — a different thing from the launcher's marker seal in <see cref="ClientMarker" />,

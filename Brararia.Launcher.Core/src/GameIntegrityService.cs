@@ -25,8 +25,7 @@ public static class GameIntegrityService
 		var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read,
 			128 * 1024, useAsync: true);
 		try {
-			var hashBytes = await SHA256.HashDataAsync(file, token);
-			var hash = Convert.ToHexString(hashBytes).ToLowerInvariant();
+			var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(file, token));
 			if (!hash.Equals(expected, StringComparison.OrdinalIgnoreCase))
 				throw new InvalidDataException(
 					"The game executable has been modified. Restore release/ge.exe from the approved client or update package.");

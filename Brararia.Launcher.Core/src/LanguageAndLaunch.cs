@@ -366,7 +366,7 @@ public sealed partial class GameLaunchService
         }
         return startInfo;
     }
-    public Process Launch(bool windowed) => Launch(windowed, (System.Action?)null);
+    public Process Launch(bool windowed) => Launch(windowed, null);
     internal Process Launch(bool windowed, Action? beforeStart) =>
         Launch(windowed, null, () => { beforeStart?.Invoke(); return null; });
     internal Process Launch(bool windowed, string? authorizedAccount,

@@ -80,7 +80,7 @@ public sealed class LocalGameRelay : IAsyncDisposable
                 // released and the entry removed.
                 _ = task.ContinueWith(_ =>
                 {
-                    _connections.TryRemove(id, out Task? ignored);
+                    _connections.TryRemove(id, out _);
                     _limit.Release();
                 }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously,
                     TaskScheduler.Default);

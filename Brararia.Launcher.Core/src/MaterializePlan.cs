@@ -14,7 +14,7 @@ namespace Brararia.Launcher.Core;
 /// <param name="Directories">Directories to create (possibly empty) for the client to write into.</param>
 /// <param name="Deletions">Paths the stage asked to remove; the destination mirrors it.</param>
 /// <param name="Version">How the <c>version</c> file changes.</param>
-/// <param name="SealFiles">Files the launcher writes OUTSIDE the client's own control (EX-0839).</param>
+/// <param name="SealFiles">Files the launcher writes OUTSIDE the client's own control.</param>
 /// <param name="MarkerAfter">The declared state at the END of the run.</param>
 public sealed record MaterializePlan(
     MaterializeMode Mode,
@@ -55,7 +55,7 @@ public sealed record VersionAction(VersionActionKind Kind, uint Value = 0)
     public static VersionAction Set(uint version) => new(VersionActionKind.Set, version);
 }
 
-/// <summary>A launcher-written file outside the client's own control (EX-0839).</summary>
+/// <summary>A launcher-written file outside the client's own control.</summary>
 /// <param name="Path">Client-root relative target; the launcher confines it under the client root.</param>
 /// <param name="Content">The exact bytes (UTF-8, written atomically).</param>
 public sealed record SealFile(string Path, byte[] Content);

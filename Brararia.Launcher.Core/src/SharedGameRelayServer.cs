@@ -890,8 +890,7 @@ public static partial class SharedGameRelayServer
                 cancellation.Cancel();
                 socket.Abort();
                 client.Close();
-                var outcomes = new[] { outbound, inbound };
-                try { await Task.WhenAll(outcomes); }
+                try { await Task.WhenAll(outbound, inbound); }
                 catch (Exception error) when (error is OperationCanceledException
                     or IOException or WebSocketException or ObjectDisposedException)
                 {
