@@ -57,7 +57,7 @@ public sealed class App : Application
                         or UninstallRefusedException or FormatException or OperationCanceledException)
                     {
                         InstallLog.Write("UNINSTALL-ERROR");
-                        MessageBox.Show(UiText.T("Uninstall.refused." + (error is UninstallRefusedException refused ? refused.Reason : "busy")),
+                        MessageBox.Show(UiText.T("Uninstall.refused." + (error is UninstallRefusedException refused ? refused.Reason : UninstallRefusals.Busy)),
                             UiText.T("Uninstall.title"));
                     }
                     break;

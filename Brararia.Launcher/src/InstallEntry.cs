@@ -112,7 +112,7 @@ internal sealed class InstallServices
         return new InstallServices
         {
             Http = http, SelfPath = System.Environment.ProcessPath ?? throw new System.IO.IOException("Cannot resolve the running launcher."), SelfVersion = version,
-            Prepare = ct => ClientInstaller.PrepareAsync(http, new System.Uri("https://game-portal.example/updates/thai/manifest.json"), UpdateTrust.PublicKey, "brararia-thai", version, ct),
+            Prepare = ct => ClientInstaller.PrepareAsync(http, new System.Uri(ClientInstaller.LiveRootManifestUrl), UpdateTrust.PublicKey, UpdateTrust.ClientId, version, ct),
             Registry = System.OperatingSystem.IsWindows() ? new WindowsAppsRegistry() : null,
             GameLanguageFor = GameLanguageStore.ForGame,
             StartMenu = System.OperatingSystem.IsWindows() ? ShellShortcuts.StartMenuFolder : null,
@@ -122,7 +122,7 @@ internal sealed class InstallServices
 
     public ClientRegistryStore Store { get; init; } = new();
     public PlayerPreferencesStore Preferences { get; init; } = new();
-    public string DefaultFolder { get; init; } = "C:\\Games\\Brararia";
+    public string DefaultFolder { get; init; } = InstallFolderRules.DefaultFolder;
 
     /// <summary>Seam for instance ownership; the WPF step backs it with the real lease.</summary>
     public System.Action ReleaseInstance { get; init; } = () => (System.Windows.Application.Current as App)?.InstanceLease?.Dispose();

@@ -239,14 +239,14 @@ internal sealed partial class InstallWindow : Window
         // looked at it. Only an empty folder or a partial install may receive a fresh client.
         var content = InstallFolderRules.Classify(folder);
         if (content is not (InstallFolderContent.Empty or InstallFolderContent.ResumableInstall))
-            throw new ClientInstallException("INSTALL-FOLDER", "The folder changed.", null);
+            throw new ClientInstallException(InstallCodes.Folder, "The folder changed.", null);
         using var operation = NewOperation();
 
         string hash;
         // The lease keeps a second launcher out of this folder while the marker is written and the
         // launcher is placed. A null lease means another process holds the folder.
         using (var lease = GameInstallationLease.TryAcquire(folder)
-            ?? throw new ClientInstallException("INSTALL-BUSY", "Another launcher is using this folder.", null))
+            ?? throw new ClientInstallException(InstallCodes.Busy, "Another launcher is using this folder.", null))
         {
             var existing = ClientMarker.TryRead(folder);
             // An installation marker left in the Updating state is reused so that its earlier
@@ -270,7 +270,7 @@ internal sealed partial class InstallWindow : Window
             // Only the hash is kept from the placement result; it is what the handover passes to
             // the started launcher.
             hash = (await ClientInstaller.PlaceLauncherAsync(_services.SelfPath, _services.SelfVersion,
-                offer.Root.SelfUpdate, folder, _services.Http, _services.Limiter, new Progress<PatchProgress>(ShowProgress), operation.Token)).Item2;
+                offer.Root.SelfUpdate, folder, _services.Http, _services.Limiter, new Progress<PatchProgress>(ShowProgress), operation.Token)).Sha256;
         }
 
         _services.Log("HANDOVER");
@@ -286,7 +286,7 @@ internal sealed partial class InstallWindow : Window
     {
         var root = _start.Root!;
         var marker = ClientMarker.TryRead(root)
-            ?? throw new ClientInstallException("INSTALL-FOLDER", "The install marker is missing.", null);
+            ?? throw new ClientInstallException(InstallCodes.Folder, "The install marker is missing.", null);
         marker = marker with
         {
             TosSha256 = _offer!.TermsSha256,
@@ -336,7 +336,7 @@ internal sealed partial class InstallWindow : Window
         var existing = ClientMarker.TryRead(folder);
         // A folder whose marker is of the Test kind is refused for adoption and repair.
         if (existing is not null && existing.Kind == ClientKind.Test)
-            throw new ClientInstallException("INSTALL-FOLDER", "This folder is a BrarariaTest client.", null);
+            throw new ClientInstallException(InstallCodes.Folder, "This folder is a BrarariaTest client.", null);
 
         var marker = existing is not null && existing.Kind == ClientKind.Live
             ? existing with
@@ -348,7 +348,7 @@ internal sealed partial class InstallWindow : Window
             : ClientMarker.NewLiveInstall(offer.List.Version, offer.TermsSha256,
                 DateTimeOffset.UtcNow, desktopShortcut: _desktop.IsChecked == true);
         using (var lease = GameInstallationLease.TryAcquire(folder)
-            ?? throw new ClientInstallException("INSTALL-BUSY", "Another launcher is using this folder.", null))
+            ?? throw new ClientInstallException(InstallCodes.Busy, "Another launcher is using this folder.", null))
         {
             // When this launcher already runs from the folder's BrarariaLauncher.exe, it is not
             // copied over itself.
@@ -408,7 +408,7 @@ internal sealed partial class InstallWindow : Window
 
     /// <summary>The default follows the interface choice where the game supports it.</summary>
     internal static string DefaultGameLanguage(string uiLanguage) =>
-        uiLanguage is "zh-CN" or "zh-TW" or "ko" or "ru" ? uiLanguage : "en";
+        uiLanguage is "zh-CN" or "zh-TW" or "ko" or "ru" ? uiLanguage : GameLanguages.English;
 
     private void SetGameLanguage(string code)
     {
@@ -468,11 +468,11 @@ internal sealed partial class InstallWindow : Window
 
     private void ShowFailure(Exception error)
     {
-        var code = ClientInstaller.Classify(error) ?? "INSTALL-ERROR";
+        var code = ClientInstaller.Classify(error) ?? InstallCodes.Error;
         _services.Log(code);
         var family = UiText.FailureFamily(code);
         // Retry is always offered. The download-page button appears only for these three codes.
-        var retry = code is "INSTALL-LIST-MISSING" or "INSTALL-OUTDATED" or "INSTALL-OFFLINE";
+        var retry = code is InstallCodes.ListMissing or InstallCodes.Outdated or InstallCodes.Offline;
         ShowMessage(family + ".title", family + ".help", retry: true, download: retry, code: code);
     }
 
@@ -594,7 +594,7 @@ internal sealed partial class InstallWindow : Window
                 _gameLanguageChosen = true;
         }
     private void OnTermsLinkClick(object sender, RoutedEventArgs e) {
-            OpenLink("https://game-portal.example/terms.php");
+            OpenLink(ClientInstaller.TermsPage);
         }
     private void OnFolderTextChanged(object sender, TextChangedEventArgs e) { Validate(); }
     private void OnAcceptChecked(object sender, RoutedEventArgs e) { Validate(); }
@@ -615,6 +615,6 @@ internal sealed partial class InstallWindow : Window
     /// </summary>
     private void OnStopClick(object sender, RoutedEventArgs e) { _stop.IsEnabled = false; _operation?.Cancel(); }
     private async void OnRetryClick(object sender, RoutedEventArgs e) { await StartAsync(); }
-    private void OnDownloadPageClick(object sender, RoutedEventArgs e) { OpenLink("https://game-portal.example/download.php"); }
+    private void OnDownloadPageClick(object sender, RoutedEventArgs e) { OpenLink(ClientInstaller.DownloadPage); }
     private async void OnLoaded(object sender, RoutedEventArgs e) { await StartAsync(); }
 }

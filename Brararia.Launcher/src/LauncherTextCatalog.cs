@@ -12,7 +12,7 @@ internal static class LauncherTextCatalog
     /// <summary>Templates by language; a language absent here reads English throughout.</summary>
     private static readonly Dictionary<string, IReadOnlyDictionary<string, string>> Templates = new(StringComparer.Ordinal)
     {
-        ["en"] = English(),
+        [GameLanguages.English] = English(),
     };
 
     /// <summary>The canonical code of a known language, "en" for anything else.</summary>
@@ -24,7 +24,7 @@ internal static class LauncherTextCatalog
     {
         var language = NormalizeLanguage(languageCode);
         var template = Templates.GetValueOrDefault(language)?.GetValueOrDefault(key)
-            ?? Templates["en"].GetValueOrDefault(key)
+            ?? Templates[GameLanguages.English].GetValueOrDefault(key)
             ?? key;
         return arguments is { Length: > 0 }
             ? string.Format(CultureInfo.GetCultureInfo(language), template, arguments)
@@ -35,7 +35,7 @@ internal static class LauncherTextCatalog
     public static bool TryResolveKey(string text, out string key)
     {
         key = text;
-        return Templates["en"].ContainsKey(text);
+        return Templates[GameLanguages.English].ContainsKey(text);
     }
 
     private static Dictionary<string, string> English() => new(StringComparer.Ordinal)

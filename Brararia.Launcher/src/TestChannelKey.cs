@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using Brararia.Launcher.Core;
 
 namespace Brararia.Launcher;
 
@@ -19,7 +20,7 @@ internal static class TestChannelKey
     {
         // A build without the resource fails here with InvalidDataException rather than returning
         // an empty key.
-        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Brararia.TestChannelPublicKey")
+        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(TestChannelTrust.PublicKeyResource)
             ?? throw new InvalidDataException("The launcher's embedded BrarariaTest key is missing.");
         using var reader = new StreamReader(stream);
         return reader.ReadToEnd();

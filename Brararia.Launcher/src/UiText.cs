@@ -13,7 +13,7 @@ internal static class UiText
     /// text at once.
     /// </summary>
     private static readonly LocaleBindingSource Source = new();
-    public static string LanguageCode { get; private set; } = "en";
+    public static string LanguageCode { get; private set; } = GameLanguages.English;
 
     public static event EventHandler? LanguageChanged;
 

@@ -99,7 +99,7 @@ internal sealed class UninstallWindow : W.Window
             _remove.IsEnabled = true;
         }
         catch (UninstallRefusedException ex) { Refuse(ex.Reason); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { Refuse("busy"); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException) { Refuse(UninstallRefusals.Busy); }
     }
 
     private async Task RemoveAsync()
@@ -114,12 +114,12 @@ internal sealed class UninstallWindow : W.Window
             // These checks run at click time and not at Prepare, because a game, another Launcher
             // or the relay may have started since then.
             if (GameLaunchService.CountRunningGameClients() != 0)
-            { Refuse("game-running"); return; }
+            { Refuse(UninstallRefusals.GameRunning); return; }
             if ((W.Application.Current as App)?.InstanceLease is { } lease && lease.HasOtherInstances())
-            { Refuse("other-launcher"); return; }
+            { Refuse(UninstallRefusals.OtherLauncher); return; }
             var relay = await SharedGameRelayClient.ProbeAsync(Environment.ProcessPath!, _root);
             if (relay.Active)
-            { Refuse("relay"); return; }
+            { Refuse(UninstallRefusals.Relay); return; }
 
             // A running file cannot remove itself, so the work is handed to a helper copy
             // of this binary started outside the folder.
@@ -142,7 +142,7 @@ internal sealed class UninstallWindow : W.Window
             or System.ComponentModel.Win32Exception)
         {
             InstallLog.Write("UNINSTALL-ERROR");
-            Refuse("busy");
+            Refuse(UninstallRefusals.Busy);
         }
     }
 
