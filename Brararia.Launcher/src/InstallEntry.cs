@@ -69,7 +69,7 @@ internal static class InstallEntry
             marker = null;
         }
 
-        // Only a Thai marker still in the Installing state resumes; other kinds or states fall
+        // Only a live marker still in the Installing state resumes; other kinds or states fall
         // through to the adopt check.
         if (marker != null && marker.Kind == ClientKind.Live && marker.State == ClientMarkerState.Installing)
             return new(StartKind.InstallResume, exeDirectory, resume);

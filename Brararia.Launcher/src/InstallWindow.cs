@@ -249,7 +249,7 @@ internal sealed partial class InstallWindow : Window
             ?? throw new ClientInstallException(InstallCodes.Busy, "Another launcher is using this folder.", null))
         {
             var existing = ClientMarker.TryRead(folder);
-            // An installation marker left in the Updating state is reused so that its earlier
+            // An installation marker left in the Installing state is reused so that its earlier
             // fields survive and only the terms, acceptance time and shortcut choice are
             // refreshed. Any other marker, or none, is replaced by a fresh live-install marker.
             var marker = existing is null || existing.Kind != ClientKind.Live
@@ -472,8 +472,8 @@ internal sealed partial class InstallWindow : Window
         _services.Log(code);
         var family = UiText.FailureFamily(code);
         // Retry is always offered. The download-page button appears only for these three codes.
-        var retry = code is InstallCodes.ListMissing or InstallCodes.Outdated or InstallCodes.Offline;
-        ShowMessage(family + ".title", family + ".help", retry: true, download: retry, code: code);
+        var download = code is InstallCodes.ListMissing or InstallCodes.Outdated or InstallCodes.Offline;
+        ShowMessage(family + ".title", family + ".help", retry: true, download: download, code: code);
     }
 
     private void ShowMessage(string titleKey, string textKey, bool retry, bool download, string? code = null)
