@@ -45,11 +45,11 @@ public static class TestClientService
         CancellationToken token = default)
     {
         ArgumentNullException.ThrowIfNull(channel);
-        string listJson = await channel.FetchSignedPayloadAsync(
+        string listPayload = await channel.FetchSignedPayloadAsync(
             ClientFileBaseline.LocationFor(liveManifest), livePublicKey, token);
-        ClientFileBaseline list = ClientFileBaseline.Parse(listJson, ClientFileBaseline.ClientId);
+        ClientFileBaseline list = ClientFileBaseline.Parse(listPayload, ClientFileBaseline.ClientId);
         ClientFileBaseline.RequireAgreement(list, liveManifest);
-        byte[] bytes = Encoding.UTF8.GetBytes(listJson);
+        byte[] bytes = Encoding.UTF8.GetBytes(listPayload);
         // The hash is taken over the exact UTF-8 text that was fetched and parsed, so the same
         // list always yields the same lowercase hex digest.
         return new TestLiveList(list, Convert.ToHexStringLower(SHA256.HashData(bytes)));
